@@ -1540,9 +1540,10 @@ namespace Microsoft.Crm.Sdk.Samples
             }
             finally
             {
-                // Both streams are closed even when decryption throws.
-                encryptionStream.Close();
+                // Both streams are closed even when decryption throws, the crypto stream first:
+                // closing it flushes into the memory stream.
                 cryptoStream.Close();
+                encryptionStream.Close();
             }
 
             return plainText;
