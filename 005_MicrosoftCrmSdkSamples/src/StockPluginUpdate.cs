@@ -1176,9 +1176,9 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                     Decimal oldQty;
                                                                     oldQty = new Decimal();
                                                                     oldQty = Convert.ToDecimal(supplierTrackingRecord.Entities[0].Attributes["inv_quantity"].ToString());
-                                                                    // Cancellation subtracts the selected quantity from
-                                                                    // supplier stock, the same as fulfilment does.
-                                                                    Decimal quantity = oldQty - Convert.ToDecimal(jsonobj[j].SelectedQty.ToString());
+                                                                    // Cancellation gives the selected quantity back to
+                                                                    // supplier stock, which fulfilment took it from.
+                                                                    Decimal quantity = oldQty + Convert.ToDecimal(jsonobj[j].SelectedQty.ToString());
 
                                                                     Entity supptrackingrecord = service.Retrieve("inv_suppliertracking", supplierTrackingId, new ColumnSet("inv_quantity"));
                                                                     supptrackingrecord["inv_quantity"] = Convert.ToDecimal(quantity.ToString());
