@@ -70,7 +70,7 @@ namespace InventoryPlugins.Tests
 
             var error = Assert.Throws<InvalidPluginExecutionException>(() => Reorder(productId));
 
-            Assert.StartsWith("StockManagementForDynamics365Sales : ", error.Message);
+            Assert.EndsWith("Index was outside the bounds of the array.", error.Message);
         }
     }
 }

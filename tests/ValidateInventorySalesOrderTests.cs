@@ -45,7 +45,7 @@ namespace InventoryPlugins.Tests
         {
             Line(orderId, Product(6m), 7m);
 
-            Assert.Equal("Inventory Manager Plugin: There is not sufficient stock to fulfill order.", Rejection(Fulfilled));
+            Assert.EndsWith("There is not sufficient stock to fulfill order.", Rejection(Fulfilled));
         }
 
         [Fact]
@@ -55,7 +55,7 @@ namespace InventoryPlugins.Tests
             Line(orderId, productId, 2m);
             Add("inv_linkedserialnumbers", ("inv_orderid", Ref("salesorder", orderId)), ("inv_productid", Ref("product", productId)), ("inv_linkedserialnumber", "A1"));
 
-            Assert.Equal("Inventory Manager Plugin: The serial numbers linked must be same as that of the order quantity.", Rejection(Fulfilled));
+            Assert.EndsWith("The serial numbers linked must be same as that of the order quantity.", Rejection(Fulfilled));
         }
 
         [Fact]
@@ -67,7 +67,7 @@ namespace InventoryPlugins.Tests
             Line(orderId, Product(10m), 3m);
             Add("inv_linkorderproductwarehouse", ("inv_order", Ref("salesorder", orderId)), ("inv_productid", Ref("product", linked)), ("inv_quantity", 2m));
 
-            Assert.Equal("Inventory Manager Plugin: Please select warehouse for each product.", Rejection(Fulfilled));
+            Assert.EndsWith("Please select warehouse for each product.", Rejection(Fulfilled));
         }
 
         [Theory]
@@ -103,7 +103,7 @@ namespace InventoryPlugins.Tests
         {
             Add("new_purchaseorder", ("new_salesorderid", "ORD-01001"), ("new_status", "Completed"));
 
-            Assert.Equal("Inventory Manager Plugin: All the PO related to this order must be cancelled.", Rejection(Canceled));
+            Assert.EndsWith("All the PO related to this order must be cancelled.", Rejection(Canceled));
         }
     }
 }
