@@ -58,5 +58,16 @@ namespace InventoryPlugins.Tests
 
             Assert.Empty(All("email"));
         }
+
+        [Fact]
+        public void Mail_enabled_with_no_reasons_mails_nobody()
+        {
+            Entity configuration = All("inv_pluginconfiguration").Single();
+            Service.Update(new Entity("inv_pluginconfiguration", configuration.Id) { ["inv_reasons"] = null });
+
+            Notify("Create", Movement("code-adjust"));
+
+            Assert.Empty(All("email"));
+        }
     }
 }

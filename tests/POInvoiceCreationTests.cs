@@ -24,9 +24,20 @@ namespace InventoryPlugins.Tests
         }
 
         [Fact]
-        public void An_invoice_without_a_purchase_order_throws()
+        public void An_invoice_without_a_purchase_order_is_saved_and_counts_nothing()
         {
+            Guid purchaseOrder = Add("new_purchaseorder", ("new_ponumber", "PO-1"), ("inv_invoicecount", 0m));
             Guid invoice = Add("new_poinvoice", ("new_name", "INV-1"));
+
+            Run(new POInvoiceCreation(), Get("new_poinvoice", invoice), "Create");
+
+            Assert.Equal(0m, Get("new_purchaseorder", purchaseOrder)["inv_invoicecount"]);
+        }
+
+        [Fact]
+        public void An_invoice_whose_purchase_order_does_not_exist_throws()
+        {
+            Guid invoice = Add("new_poinvoice", ("new_parent_poid", Ref("new_purchaseorder", Guid.NewGuid())));
 
             var error = Assert.Throws<InvalidPluginExecutionException>(() => Run(new POInvoiceCreation(), Get("new_poinvoice", invoice), "Create"));
 

@@ -10,13 +10,16 @@ namespace InventoryPlugins.Tests
     {
         private readonly Guid supplierId = Guid.NewGuid();
 
-        private Guid Product(decimal stock)
+        private Guid Product(decimal stock, bool priced = true)
         {
             Guid productId = Add("product",
                 ("name", "Desk lamp"), ("sm_managestock", true), ("new_stock", stock),
                 ("new_isminimumstockenable", true), ("inv_enablereordering", true), ("inv_reorderquantity", 5m),
                 ("inv_supplierid", Ref("new_supplier", supplierId)));
-            Add("productpricelevel", ("productid", Ref("product", productId)), ("amount", new Money(12.50m)));
+            if (priced)
+            {
+                Add("productpricelevel", ("productid", Ref("product", productId)), ("amount", new Money(12.50m)));
+            }
             return productId;
         }
 
@@ -49,6 +52,20 @@ namespace InventoryPlugins.Tests
             Assert.Equal(new[] { buyer, manager }, Recipients(email).Select(r => r.Id));
             Assert.Contains("Desk lamp", (string)email["description"]);
             Assert.Contains("PO-42", (string)email["description"]);
+        }
+
+        [Fact]
+        public void A_product_without_a_price_row_still_gets_its_purchase_order_and_line()
+        {
+            Guid productId = Product(3m, priced: false);
+
+            Reorder(productId);
+
+            Entity order = Assert.Single(All("new_purchaseorder"));
+            Assert.Equal(0m, ((Money)order["new_amount"]).Value);
+            Entity line = Assert.Single(All("new_purchase_order_product"));
+            Assert.Equal(5m, line["new_poproductquantity"]);
+            Assert.False(line.Contains("new_poproductprice"));
         }
 
         [Fact]

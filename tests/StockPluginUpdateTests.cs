@@ -49,15 +49,26 @@ namespace InventoryPlugins.Tests
             return (productId, supplierTracking);
         }
 
-        private Guid[] LinkedSerialNumbers(Guid productId)
+        /// <summary>Serial numbers A1 and B2 linked to the order, in warehouses 0 and 1; A1 may have none.</summary>
+        private Guid[] LinkedSerialNumbers(Guid productId, bool firstHasWarehouse = true)
         {
-            return new[] { "A1", "B2" }.Select(serial =>
+            return new[] { "A1", "B2" }.Select((serial, i) =>
             {
                 Guid serialId = Add("inv_serialnumbers", ("inv_serialnumber", serial), ("inv_instock", true), ("inv_isorderfulfilled", false), ("inv_islinked", true));
-                Add("inv_linkedserialnumbers", ("inv_orderid", Ref("salesorder", orderId)), ("inv_productid", Ref("product", productId)),
-                    ("inv_serialnumberid", Ref("inv_serialnumbers", serialId)), ("inv_linkedserialnumber", serial), ("inv_warehouse", Ref("inv_warehouse", warehouses[0])));
+                Guid link = Add("inv_linkedserialnumbers", ("inv_orderid", Ref("salesorder", orderId)), ("inv_productid", Ref("product", productId)),
+                    ("inv_serialnumberid", Ref("inv_serialnumbers", serialId)), ("inv_linkedserialnumber", serial));
+                if (i > 0 || firstHasWarehouse)
+                {
+                    Service.Update(new Entity("inv_linkedserialnumbers", link) { ["inv_warehouse"] = Ref("inv_warehouse", warehouses[i]) });
+                }
                 return serialId;
             }).ToArray();
+        }
+
+        private Guid?[] SerialTrackingWarehouses(bool inward)
+        {
+            return All("inv_serialnumbertracking").Where(t => (bool)t["inv_isinward"] == inward)
+                .Select(t => t.Contains("inv_warehouse") ? ((EntityReference)t["inv_warehouse"]).Id : (Guid?)null).ToArray();
         }
 
         /// <summary>The platform sets the order's status, then runs the plug-in on it.</summary>
@@ -113,6 +124,31 @@ namespace InventoryPlugins.Tests
             var serialTracking = All("inv_serialnumbertracking");
             Assert.Equal(serialIds, serialTracking.Select(t => ((EntityReference)t["inv_serialnumberid"]).Id));
             Assert.All(serialTracking, t => Assert.True((bool)t["inv_isinward"]));
+            Assert.Equal(new Guid?[] { warehouses[0], warehouses[1] }, SerialTrackingWarehouses(true));
+        }
+
+        [Fact]
+        public void Fulfilling_tracks_a_serial_number_linked_without_a_warehouse_with_none()
+        {
+            Guid productId = Product(hasSerialNumber: true);
+            Line(orderId, productId, 2m);
+            LinkedSerialNumbers(productId, firstHasWarehouse: false);
+
+            SetStatus(Fulfilled);
+
+            Assert.Equal(new Guid?[] { null, warehouses[1] }, SerialTrackingWarehouses(true));
+        }
+
+        [Fact]
+        public void Fulfilling_an_order_whose_owner_has_no_yomi_name_moves_the_stock()
+        {
+            Guid owner = Add("systemuser", ("fullname", "Kim Owner"));
+            Service.Update(new Entity("salesorder", orderId) { ["owninguser"] = Ref("systemuser", owner) });
+            var (productId, _) = SplitLine();
+
+            SetStatus(Fulfilled);
+
+            Assert.Equal(3.0, Get("product", productId)["new_stock"]);
         }
 
         [Fact]
@@ -145,11 +181,23 @@ namespace InventoryPlugins.Tests
         }
 
         [Fact]
+        public void Cancelling_passes_over_a_product_whose_stock_is_not_managed()
+        {
+            var (productId, _) = SplitLine();
+            Line(orderId, Add("product", ("name", "Gift card"), ("new_stock", 10m)), 1m);
+            SetStatus(Fulfilled);
+
+            SetStatus(Canceled);
+
+            Assert.Equal(10.0, Get("product", productId)["new_stock"]);
+        }
+
+        [Fact]
         public void Cancelling_a_fulfilled_serial_numbered_line_puts_its_serial_numbers_back_in_stock_as_cancelled()
         {
             Guid productId = Product(hasSerialNumber: true);
             Line(orderId, productId, 2m);
-            Guid[] serialIds = LinkedSerialNumbers(productId);
+            Guid[] serialIds = LinkedSerialNumbers(productId, firstHasWarehouse: false);
             SetStatus(Fulfilled);
 
             SetStatus(Canceled);
@@ -163,6 +211,7 @@ namespace InventoryPlugins.Tests
                 Assert.Equal(tracking.Id, ((EntityReference)s["inv_stocktrackingid"]).Id);
             });
             Assert.Equal(new[] { true, true, false, false }, All("inv_serialnumbertracking").Select(t => (bool)t["inv_isinward"]));
+            Assert.Equal(new Guid?[] { null, warehouses[1] }, SerialTrackingWarehouses(false));
         }
 
         [Fact]
@@ -175,6 +224,7 @@ namespace InventoryPlugins.Tests
             Assert.Equal(10m, Get("product", productId)["new_stock"]);
             Assert.Empty(All("sm_stocktracking"));
             Assert.Empty(All("inv_creditdebittransaction"));
+            Assert.Empty(All("account"));
             Assert.True(Get("salesorder", orderId).Contains("inv_canceleddate"));
         }
     }

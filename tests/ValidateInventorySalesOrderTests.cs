@@ -8,6 +8,7 @@ namespace InventoryPlugins.Tests
     public class ValidateInventorySalesOrderTests : PluginTest
     {
         private const int Fulfilled = 100001;
+        private const int PartlyFulfilled = 100002;
         private const int Canceled = 4;
 
         private readonly Guid orderId;
@@ -40,12 +41,14 @@ namespace InventoryPlugins.Tests
             Validate(Fulfilled);
         }
 
-        [Fact]
-        public void Fulfilling_with_too_little_stock_is_refused()
+        [Theory]
+        [InlineData(Fulfilled)]
+        [InlineData(PartlyFulfilled)]
+        public void Fulfilling_with_too_little_stock_is_refused(int statusCode)
         {
             Line(orderId, Product(6m), 7m);
 
-            Assert.EndsWith("There is not sufficient stock to fulfill order.", Rejection(Fulfilled));
+            Assert.EndsWith("There is not sufficient stock to fulfill order.", Rejection(statusCode));
         }
 
         [Fact]
@@ -86,6 +89,23 @@ namespace InventoryPlugins.Tests
             {
                 Assert.EndsWith("There is not sufficient stock to fulfill order.", Rejection(Fulfilled));
             }
+        }
+
+        [Fact]
+        public void A_component_whose_bundle_row_is_missing_counts_its_own_quantity()
+        {
+            Line(orderId, Add("product", ("name", "Lamp set")), 2m, productType: 2);
+            Line(orderId, Product(2m), 3m, productType: 3, bundleLine: Guid.NewGuid());
+
+            Assert.EndsWith("There is not sufficient stock to fulfill order.", Rejection(Fulfilled));
+        }
+
+        [Fact]
+        public void Fulfilling_an_order_with_no_lines_and_an_open_purchase_order_is_refused()
+        {
+            Add("new_purchaseorder", ("new_salesorderid", "ORD-01001"), ("new_status", "New"));
+
+            Assert.Contains("must be either cancelled or completed", Rejection(Fulfilled));
         }
 
         [Fact]

@@ -21,12 +21,18 @@ namespace Microsoft.Crm.Sdk.Samples
                 try
                 {
                     Entity incident = (Entity)context.InputParameters["Target"];
+                    // An invoice with no purchase order, or an update that leaves the lookup out,
+                    // has no invoice count to change.
+                    if (!incident.Attributes.Contains("new_parent_poid") || incident.Attributes["new_parent_poid"] == null)
+                    {
+                        return;
+                    }
                     string entityName = incident.LogicalName;
                     // Indexing Attributes throws KeyNotFoundException if the field is absent from
                     // the Target, which the catch turns into a plug-in error.
                     var poid = incident.Attributes["new_poinvoiceid"].ToString();
-                    // The cast assumes new_parent_poid is a lookup; a missing or null value fails
-                    // here and aborts the save.
+                    // The cast assumes new_parent_poid is a lookup; a missing or null value has
+                    // returned above.
                     var parentpoid = ((EntityReference)incident.Attributes["new_parent_poid"]).Id.ToString();
                     QueryExpression query = new QueryExpression
                     {

@@ -178,7 +178,10 @@ namespace Microsoft.Crm.Sdk.Samples
                                                     EntityPO["new_name"] = product.Attributes["name"];
                                                     EntityPO["new_poproductname"] = product.Attributes["name"];
                                                     EntityPO["new_poproductquantity"] = reorderQuantityRounded;
-                                                    EntityPO["new_poproductprice"] = productspricelevel[0].Attributes["amount"];
+                                                    // With no price row, or one without an amount, the
+                                                    // line is raised without a price.
+                                                    if (productspricelevel.Count > 0 && productspricelevel[0].Attributes.Contains("amount"))
+                                                        EntityPO["new_poproductprice"] = productspricelevel[0].Attributes["amount"];
                                                     EntityPO["inv_productid"] = new EntityReference("product", id);
                                                     EntityPO["new_parent_poid"] = new EntityReference("new_purchaseorder", poId);
                                                     // The line item repeats the order number, matching

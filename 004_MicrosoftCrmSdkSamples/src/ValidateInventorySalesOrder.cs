@@ -44,7 +44,7 @@ namespace Microsoft.Crm.Sdk.Samples
                         // holds the order number rather than the order's GUID.
                         string orderNumber = Convert.ToString(order.Attributes["ordernumber"]);
 
-                        if (statusCode == 100001 || statusCode == 10002) // "Fulfilled"or"complete" status
+                        if (statusCode == 100001 || statusCode == 100002) // "Fulfilled"or"complete" status
                         {
                             int isPoComplete = 1;
                             int isPoCancel = 1;
@@ -229,7 +229,9 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                 }
                                                                 else
                                                                 {
-                                                                    parentRow.Attributes["quantity"] = Convert.ToDouble(parentRow.Attributes["quantity"]) * (i > 0 ? Convert.ToDouble(sameProductList[i].Attributes["quantity"]) : quantity);
+                                                                    // A row whose bundle row is missing adds its own
+                                                                    // quantity unscaled, as in the branch below.
+                                                                    parentRow.Attributes["quantity"] = Convert.ToDouble(parentRow.Attributes["quantity"]) + (i > 0 ? Convert.ToDouble(sameProductList[i].Attributes["quantity"]) : quantity);
                                                                 }
                                                             }
                                                             orderProductArray.Add(parentRow);
@@ -505,6 +507,9 @@ namespace Microsoft.Crm.Sdk.Samples
                                                             }
                                                         }catch(Exception)
                                                         {
+                                                            // A link record that cannot be read fails the
+                                                            // product rather than passing it unchecked.
+                                                            errorCode = 4;
                                                         }
                                                     }
                                                 }
@@ -549,6 +554,12 @@ namespace Microsoft.Crm.Sdk.Samples
                                     proceed_for_completion = false;
                                     throw new InvalidPluginExecutionException("Please select warehouse for each product.");
                                 }
+                            }
+                            else
+                            {
+                                // An order with no product rows has no stock to check, and only
+                                // the purchase order rule applies.
+                                proceed_for_completion = true;
                             }
 
                             // Purchase orders are checked only after every stock check has passed,

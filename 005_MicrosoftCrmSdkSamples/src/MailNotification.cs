@@ -59,7 +59,9 @@ namespace Microsoft.Crm.Sdk.Samples
                         // the flag is present and true.
                         if (mailEnable == true)
                         {
-                            var reasons = userEntities.Entities[0].Attributes["inv_reasons"].ToString();
+                            // An empty reasons field is left out of the record and matches no
+                            // code.
+                            var reasons = Convert.ToString(userEntities.Entities[0].GetAttributeValue<object>("inv_reasons"));
                             // The reason list is compared whole against sm_code, so spaces around
                             // commas stop a match: "A, B" yields "A" and " B", and code "B" is
                             // skipped.

@@ -79,8 +79,8 @@ namespace Microsoft.Crm.Sdk.Samples
                             userId = ((EntityReference)tempOrder.Attributes["owninguser"]).Id.ToString();
                             Guid _userid = new Guid(userId);
                             Entity user_Entity = service.Retrieve("systemuser", _userid, new ColumnSet("yomifullname"));
-                            // This throws if the user record has no yomifullname.
-                            userName = Convert.ToString(user_Entity.Attributes["yomifullname"]);
+                            // A user record with no yomifullname leaves the name empty.
+                            userName = Convert.ToString(user_Entity.GetAttributeValue<object>("yomifullname"));
                         }
                         #endregion
 
@@ -670,12 +670,15 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                         {
                                                                             serialObj.SNO.Add(_linkedserialNoRecord.Attributes["inv_linkedserialnumber"].ToString());
                                                                             serialObj.SNOId.Add(((EntityReference)_linkedserialNoRecord.Attributes["inv_serialnumberid"]).Id.ToString());
-                                                                            // A warehouse id is added only when the link holds
-                                                                            // one. WarehouseId can then be shorter than SNO and
-                                                                            // lose alignment with it by index.
+                                                                            // A link without a warehouse adds an empty id, so
+                                                                            // WarehouseId stays aligned with SNO by index.
                                                                             if (_linkedserialNoRecord.Attributes.Contains("inv_warehouse"))
                                                                             {
                                                                                 serialObj.WarehouseId.Add(((EntityReference)_linkedserialNoRecord.Attributes["inv_warehouse"]).Id.ToString());
+                                                                            }
+                                                                            else
+                                                                            {
+                                                                                serialObj.WarehouseId.Add("");
                                                                             }
 
                                                                             Guid serialnumId = new Guid(((EntityReference)_linkedserialNoRecord.Attributes["inv_serialnumberid"]).Id.ToString());
@@ -689,10 +692,9 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                         }
                                                                         DataContractJsonSerializer obj = new DataContractJsonSerializer(typeof(AllSerialNumbers));
                                                                         obj.WriteObject(ms, serialObj);
-                                                                        // The bytes are decoded with the system default
-                                                                        // encoding, although the serializer writes UTF-8.
-                                                                        // The two agree only for ASCII text.
-                                                                        json = System.Text.Encoding.Default.GetString(ms.ToArray());
+                                                                        // The serializer writes UTF-8, so the bytes are
+                                                                        // decoded as UTF-8.
+                                                                        json = System.Text.Encoding.UTF8.GetString(ms.ToArray());
                                                                         // The leading object prefix is removed if present,
                                                                         // and the final character, the closing brace, is
                                                                         // dropped. The stored list therefore begins with the
@@ -722,9 +724,8 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                             ent["inv_serialnumber"] = Convert.ToString(serialObj.SNO[j]);
                                                                             try
                                                                             {
-                                                                                // When WarehouseId holds fewer entries than SNO,
-                                                                                // this index throws. The catch then traces the error
-                                                                                // and aborts the whole plug-in.
+                                                                                // An empty id leaves the tracking row without a
+                                                                                // warehouse.
                                                                                 if (serialObj.WarehouseId[j] != null && serialObj.WarehouseId[j] != "")
                                                                                 {
                                                                                     ent["inv_warehouse"] = new EntityReference("inv_warehouse", new Guid(serialObj.WarehouseId[j]));
@@ -1004,12 +1005,11 @@ namespace Microsoft.Crm.Sdk.Samples
                                 foreach (Entity product_Entity in products_Entity_bundle.Entities)
                                 {
                                     Guid productid1 = new Guid(((EntityReference)product_Entity.Attributes["productid"]).Id.ToString());
-                                    // The cancel branch reads sm_managestock without checking that
-                                    // it exists. A product without that attribute throws here and
-                                    // aborts the run.
+                                    // A product without sm_managestock is passed over, as on
+                                    // fulfilment.
                                     Entity product = service.Retrieve("product", productid1, new ColumnSet("sm_managestock", "new_stock", "sm_totalinward", "inv_hasserialnumber"));
 
-                                    string isStockManaged = product.Attributes["sm_managestock"].ToString();
+                                    string isStockManaged = Convert.ToString(product.GetAttributeValue<object>("sm_managestock"));
                                     if (isStockManaged == "True")
                                     {
                                         Object tmpQty = product_Entity.Attributes["quantity"];
@@ -1290,6 +1290,10 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                         {
                                                                             serialObj.WarehouseId.Add(((EntityReference)_linkedserialNoRecord.Attributes["inv_warehouse"]).Id.ToString());
                                                                         }
+                                                                        else
+                                                                        {
+                                                                            serialObj.WarehouseId.Add("");
+                                                                        }
 
                                                                         Guid serialnumId = new Guid(((EntityReference)_linkedserialNoRecord.Attributes["inv_serialnumberid"]).Id.ToString());
                                                                         // These four columns are fetched so that the update
@@ -1311,7 +1315,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                     }
                                                                     DataContractJsonSerializer obj = new DataContractJsonSerializer(typeof(AllSerialNumbers));
                                                                     obj.WriteObject(ms, serialObj);
-                                                                    json = System.Text.Encoding.Default.GetString(ms.ToArray());
+                                                                    json = System.Text.Encoding.UTF8.GetString(ms.ToArray());
                                                                     serialNumbersJson = json.ToString().Replace("{\"SNO\":", "");
                                                                     serialNumbersJson = serialNumbersJson.Remove(serialNumbersJson.Length - 1);
 
@@ -1429,10 +1433,6 @@ namespace Microsoft.Crm.Sdk.Samples
                         // stock had been taken out earlier.
                         if (tempStatus == 4)
                         {
-                            Entity smStockTracking1 = new Entity("account");
-                            smStockTracking1["name"] = "second " + DateTime.Now.ToString();
-                            Guid stockTrackingId1 = service.Create(smStockTracking1);
-
                             // Re-reading with a single column keeps the update limited to the
                             // cancel date.
                             Entity smStockTracking3 = service.Retrieve("salesorder", potentialId, new ColumnSet("inv_canceleddate"));
@@ -1440,12 +1440,6 @@ namespace Microsoft.Crm.Sdk.Samples
                             smStockTracking3["inv_canceleddate"] = DateTime.Now;
 
                             service.Update(smStockTracking3);
-
-                            Entity smStockTracking2 = new Entity("account");
-                            smStockTracking2["name"] = "last " + DateTime.Now.ToString();
-                            Guid stockTrackingId2 = service.Create(smStockTracking2);
-
-
                         }
                     }
 
