@@ -49,15 +49,15 @@ namespace InventoryPlugins.Tests
             return (productId, supplierTracking);
         }
 
-        /// <summary>Serial numbers A1 and B2 linked to the order, in warehouses 0 and 1; A1 may have none.</summary>
-        private Guid[] LinkedSerialNumbers(Guid productId, bool firstHasWarehouse = true)
+        /// <summary>Serial numbers A1, linked to the order with no warehouse, and B2, linked in warehouse 1.</summary>
+        private Guid[] LinkedSerialNumbers(Guid productId)
         {
             return new[] { "A1", "B2" }.Select((serial, i) =>
             {
                 Guid serialId = Add("inv_serialnumbers", ("inv_serialnumber", serial), ("inv_instock", true), ("inv_isorderfulfilled", false), ("inv_islinked", true));
                 Guid link = Add("inv_linkedserialnumbers", ("inv_orderid", Ref("salesorder", orderId)), ("inv_productid", Ref("product", productId)),
                     ("inv_serialnumberid", Ref("inv_serialnumbers", serialId)), ("inv_linkedserialnumber", serial));
-                if (i > 0 || firstHasWarehouse)
+                if (i > 0)
                 {
                     Service.Update(new Entity("inv_linkedserialnumbers", link) { ["inv_warehouse"] = Ref("inv_warehouse", warehouses[i]) });
                 }
@@ -124,18 +124,6 @@ namespace InventoryPlugins.Tests
             var serialTracking = All("inv_serialnumbertracking");
             Assert.Equal(serialIds, serialTracking.Select(t => ((EntityReference)t["inv_serialnumberid"]).Id));
             Assert.All(serialTracking, t => Assert.True((bool)t["inv_isinward"]));
-            Assert.Equal(new Guid?[] { warehouses[0], warehouses[1] }, SerialTrackingWarehouses(true));
-        }
-
-        [Fact]
-        public void Fulfilling_tracks_a_serial_number_linked_without_a_warehouse_with_none()
-        {
-            Guid productId = Product(hasSerialNumber: true);
-            Line(orderId, productId, 2m);
-            LinkedSerialNumbers(productId, firstHasWarehouse: false);
-
-            SetStatus(Fulfilled);
-
             Assert.Equal(new Guid?[] { null, warehouses[1] }, SerialTrackingWarehouses(true));
         }
 
@@ -197,7 +185,7 @@ namespace InventoryPlugins.Tests
         {
             Guid productId = Product(hasSerialNumber: true);
             Line(orderId, productId, 2m);
-            Guid[] serialIds = LinkedSerialNumbers(productId, firstHasWarehouse: false);
+            Guid[] serialIds = LinkedSerialNumbers(productId);
             SetStatus(Fulfilled);
 
             SetStatus(Canceled);
