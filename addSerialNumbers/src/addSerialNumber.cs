@@ -64,8 +64,8 @@ namespace addSerialNumbers
                                         // which the catch below turns into a plugin error.
                                         using (MemoryStream memoryStream = new MemoryStream(Encoding.Unicode.GetBytes(Encodedserialnos)))
                                         {
-                                            DataContractJsonSerializer javaScriptSerializer = new DataContractJsonSerializer(typeof(List<string>));
-                                            sernolist = (List<string>)javaScriptSerializer.ReadObject(memoryStream); }
+                                            DataContractJsonSerializer jsonSerializer = new DataContractJsonSerializer(typeof(List<string>));
+                                            sernolist = (List<string>)jsonSerializer.ReadObject(memoryStream); }
                                         
 
                                         // These three lookups are required on the target; a
@@ -138,8 +138,8 @@ namespace addSerialNumbers
                                     List<string> sernolist = new List<string>();
                                     using (MemoryStream memoryStream = new MemoryStream(Encoding.Unicode.GetBytes(Encodedserialnos)))
                                     {
-                                        DataContractJsonSerializer javaScriptSerializer = new DataContractJsonSerializer(typeof(List<string>));
-                                        sernolist = (List<string>)javaScriptSerializer.ReadObject(memoryStream);
+                                        DataContractJsonSerializer jsonSerializer = new DataContractJsonSerializer(typeof(List<string>));
+                                        sernolist = (List<string>)jsonSerializer.ReadObject(memoryStream);
                                     }
 
                                     // Deserialize serialno id list
@@ -147,8 +147,8 @@ namespace addSerialNumbers
                                     List<string> sernoidlist = new List<string>();
                                     using (MemoryStream memoryStream = new MemoryStream(Encoding.Unicode.GetBytes(Encodedserialnoids)))
                                     {
-                                        DataContractJsonSerializer javaScriptSerializer = new DataContractJsonSerializer(typeof(List<string>));
-                                        sernoidlist = (List<string>)javaScriptSerializer.ReadObject(memoryStream);
+                                        DataContractJsonSerializer jsonSerializer = new DataContractJsonSerializer(typeof(List<string>));
+                                        sernoidlist = (List<string>)jsonSerializer.ReadObject(memoryStream);
                                     }
 
                                     Guid ProdId = new Guid(((EntityReference)entity.Attributes["inv_productid"]).Id.ToString());
@@ -226,8 +226,8 @@ namespace addSerialNumbers
                                         List<string> sernolist = new List<string>();
                                         using (MemoryStream memoryStream = new MemoryStream(Encoding.Unicode.GetBytes(Encodedserialnos)))
                                         {
-                                            DataContractJsonSerializer javaScriptSerializer = new DataContractJsonSerializer(typeof(List<string>));
-                                            sernolist = (List<string>)javaScriptSerializer.ReadObject(memoryStream);
+                                            DataContractJsonSerializer jsonSerializer = new DataContractJsonSerializer(typeof(List<string>));
+                                            sernolist = (List<string>)jsonSerializer.ReadObject(memoryStream);
                                         }
 
 

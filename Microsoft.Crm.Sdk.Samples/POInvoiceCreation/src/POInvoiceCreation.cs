@@ -20,20 +20,20 @@ namespace Microsoft.Crm.Sdk.Samples
                 IOrganizationService service = serviceFactory.CreateOrganizationService(context.UserId);
                 try
                 {
-                    Entity incident = (Entity)context.InputParameters["Target"];
+                    Entity poInvoice = (Entity)context.InputParameters["Target"];
                     // An invoice with no purchase order, or an update that leaves the lookup out,
                     // has no invoice count to change.
-                    if (!incident.Attributes.Contains("new_parent_poid") || incident.Attributes["new_parent_poid"] == null)
+                    if (!poInvoice.Attributes.Contains("new_parent_poid") || poInvoice.Attributes["new_parent_poid"] == null)
                     {
                         return;
                     }
-                    string entityName = incident.LogicalName;
+                    string entityName = poInvoice.LogicalName;
                     // Indexing Attributes throws KeyNotFoundException if the field is absent from
                     // the Target, which the catch turns into a plug-in error.
-                    var poid = incident.Attributes["new_poinvoiceid"].ToString();
+                    var poInvoiceId = poInvoice.Attributes["new_poinvoiceid"].ToString();
                     // The cast assumes new_parent_poid is a lookup; a missing or null value has
                     // returned above.
-                    var parentpoid = ((EntityReference)incident.Attributes["new_parent_poid"]).Id.ToString();
+                    var parentpoid = ((EntityReference)poInvoice.Attributes["new_parent_poid"]).Id.ToString();
                     QueryExpression query = new QueryExpression
                     {
                         Distinct = false,
@@ -68,9 +68,9 @@ namespace Microsoft.Crm.Sdk.Samples
                     }
                     // Retrieving by the same parent id means a deleted or invalid purchase order
                     // surfaces as a fault from this call.
-                    var entity2 = service.Retrieve("new_purchaseorder", new Guid(parentpoid), new ColumnSet(new string[] { "inv_invoicecount" }));
-                    entity2["inv_invoicecount"] = invoicecount;
-                    service.Update(entity2);
+                    var purchaseOrder = service.Retrieve("new_purchaseorder", new Guid(parentpoid), new ColumnSet(new string[] { "inv_invoicecount" }));
+                    purchaseOrder["inv_invoicecount"] = invoicecount;
+                    service.Update(purchaseOrder);
                 }
                 catch (Exception e)
                 {

@@ -149,58 +149,58 @@ namespace Microsoft.Crm.Sdk.Samples
                                                     int poNumber = 0;
                                                     if (records.Count > 0)
                                                     {
-                                                        string[] PONumber = records[0].Attributes["new_ponumber"].ToString().Split('-');
+                                                        string[] poNumberParts = records[0].Attributes["new_ponumber"].ToString().Split('-');
                                                         // The number is taken from the part after the first
                                                         // hyphen of the newest order's number, so stored
                                                         // numbers must look like "PO-41"; that gives 42 for
                                                         // the new order. Any other format makes the
                                                         // conversion throw, and the general catch below
                                                         // turns that into a plug-in error.
-                                                        poNumber = Convert.ToInt32(PONumber[1]) + 1;
+                                                        poNumber = Convert.ToInt32(poNumberParts[1]) + 1;
                                                     }
 
-                                                    Entity entity1 = new Entity("new_purchaseorder");
-                                                    entity1["new_status"] = status;
+                                                    Entity purchaseOrder = new Entity("new_purchaseorder");
+                                                    purchaseOrder["new_status"] = status;
                                                     // The same "PO-n" text goes into the title, the name
                                                     // and the number. The next run parses the number
                                                     // field.
-                                                    entity1["new_potitle"] = "PO-" + poNumber;
-                                                    entity1["new_parent_supplierid"] = new EntityReference("new_supplier", SupplierId);
-                                                    entity1["new_name"] = "PO-" + poNumber;
-                                                    entity1["new_ponumber"] = "PO-" + poNumber;
-                                                    entity1["new_amount_base"] = reorderAmount;
-                                                    entity1["new_amount"] = reorderAmount;
+                                                    purchaseOrder["new_potitle"] = "PO-" + poNumber;
+                                                    purchaseOrder["new_parent_supplierid"] = new EntityReference("new_supplier", SupplierId);
+                                                    purchaseOrder["new_name"] = "PO-" + poNumber;
+                                                    purchaseOrder["new_ponumber"] = "PO-" + poNumber;
+                                                    purchaseOrder["new_amount_base"] = reorderAmount;
+                                                    purchaseOrder["new_amount"] = reorderAmount;
                                                     // The order is created first so that its id can be
                                                     // set as the parent of the line item.
-                                                    Guid poId = service.Create(entity1);
+                                                    Guid poId = service.Create(purchaseOrder);
 
-                                                    Entity EntityPO = new Entity("new_purchase_order_product");
-                                                    EntityPO["new_name"] = product.Attributes["name"];
-                                                    EntityPO["new_poproductname"] = product.Attributes["name"];
-                                                    EntityPO["new_poproductquantity"] = reorderQuantityRounded;
+                                                    Entity purchaseOrderProduct = new Entity("new_purchase_order_product");
+                                                    purchaseOrderProduct["new_name"] = product.Attributes["name"];
+                                                    purchaseOrderProduct["new_poproductname"] = product.Attributes["name"];
+                                                    purchaseOrderProduct["new_poproductquantity"] = reorderQuantityRounded;
                                                     // With no price row, or one without an amount, the
                                                     // line is raised without a price.
                                                     if (productspricelevel.Count > 0 && productspricelevel[0].Attributes.Contains("amount"))
-                                                        EntityPO["new_poproductprice"] = productspricelevel[0].Attributes["amount"];
-                                                    EntityPO["inv_productid"] = new EntityReference("product", id);
-                                                    EntityPO["new_parent_poid"] = new EntityReference("new_purchaseorder", poId);
+                                                        purchaseOrderProduct["new_poproductprice"] = productspricelevel[0].Attributes["amount"];
+                                                    purchaseOrderProduct["inv_productid"] = new EntityReference("product", id);
+                                                    purchaseOrderProduct["new_parent_poid"] = new EntityReference("new_purchaseorder", poId);
                                                     // The line item repeats the order number, matching
                                                     // its parent.
-                                                    EntityPO["new_ponumber"] = "PO-" + poNumber;
-                                                    EntityPO["new_poproducteamount_base"] = reorderAmount;
-                                                    EntityPO["new_poproducteamount"] = reorderAmount;
+                                                    purchaseOrderProduct["new_ponumber"] = "PO-" + poNumber;
+                                                    purchaseOrderProduct["new_poproducteamount_base"] = reorderAmount;
+                                                    purchaseOrderProduct["new_poproducteamount"] = reorderAmount;
                                                     // Nothing has been received yet when the order is
                                                     // raised.
-                                                    EntityPO["new_poproductreceivedquantity"] = "0";
+                                                    purchaseOrderProduct["new_poproductreceivedquantity"] = "0";
 
-                                                    service.Create(EntityPO);
+                                                    service.Create(purchaseOrderProduct);
 
-                                                    QueryExpression configRecords = new QueryExpression
+                                                    QueryExpression queryConfig = new QueryExpression
                                                     {
                                                         EntityName = "inv_pluginconfiguration",
                                                         ColumnSet = new ColumnSet(new string[] { "inv_name", "inv_userids", "inv_reasons", "inv_reorderingemailuserids","inv_ismailenabled" })
                                                     };
-                                                    DataCollection<Entity> ConfigRecords = service.RetrieveMultiple(configRecords).Entities;                                                                                                       
+                                                    DataCollection<Entity> ConfigRecords = service.RetrieveMultiple(queryConfig).Entities;                                                                                                       
                                                     // Only the first configuration record decides
                                                     // whether mail is sent and to whom.
                                                     if (ConfigRecords.Count > 0)
@@ -232,9 +232,9 @@ namespace Microsoft.Crm.Sdk.Samples
                                                     }
                                                 }}
                                                             };
-                                                            var userCountRecords = service.RetrieveMultiple(queryUsers).Entities;
+                                                            var userRecords = service.RetrieveMultiple(queryUsers).Entities;
                                                             // This looks up the calling user's full name by id.
-                                                            var s = userCountRecords[0].Attributes["fullname"];
+                                                            var userFullName = userRecords[0].Attributes["fullname"];
 
                                                             Entity[] fromParty = { new Entity("activityparty") };
                                                             // The notice is sent from the user whose action
@@ -254,9 +254,9 @@ namespace Microsoft.Crm.Sdk.Samples
                                                             for (int i = 0; i < guidArray.Length; i++)
                                                             {
                                                                 Guid guid = Guid.Parse(guidArray[i]);
-                                                                Entity entityGUID = new Entity("activityparty");
-                                                                entityGUID["partyid"] = new EntityReference("systemuser", guid);
-                                                                toParty[i] = entityGUID;
+                                                                Entity recipient = new Entity("activityparty");
+                                                                recipient["partyid"] = new EntityReference("systemuser", guid);
+                                                                toParty[i] = recipient;
                                                             }
 
                                                             Entity emailObj = new Entity("email");
@@ -281,9 +281,9 @@ namespace Microsoft.Crm.Sdk.Samples
 
                                                             // The email must be created first, because the send
                                                             // request refers to it by id.
-                                                            var responseID = service.Create(emailObj);
+                                                            var emailId = service.Create(emailObj);
                                                             var sendEmailRequest = new SendEmailRequest();
-                                                            sendEmailRequest.EmailId = responseID;
+                                                            sendEmailRequest.EmailId = emailId;
                                                             // IssueSend set to true asks the platform to
                                                             // actually deliver the email rather than only mark
                                                             // it as sent.

@@ -41,19 +41,19 @@ namespace Microsoft.Crm.Sdk.Samples
                         EntityName = "inv_pluginconfiguration",
                         ColumnSet = new ColumnSet("inv_name", "inv_userids", "inv_reasons", "inv_ismailenabled"),
                     };
-                    EntityCollection userEntities = service.RetrieveMultiple(query);
+                    EntityCollection configEntities = service.RetrieveMultiple(query);
                     // With no configuration record no mail is sent; with several, only the first
                     // returned is read, and the query sets no order.
-                    if (userEntities.Entities.Count > 0)
+                    if (configEntities.Entities.Count > 0)
                     {
                         var serialNumbers = "";
                         var currentInventory = "";
                         var totalInwards = "";
                         var totalOutwards = "";
                         var mailEnable = false;
-                        if (userEntities.Entities[0].Attributes.Contains("inv_ismailenabled"))
+                        if (configEntities.Entities[0].Attributes.Contains("inv_ismailenabled"))
                         {
-                            mailEnable = Convert.ToBoolean(userEntities.Entities[0].Attributes["inv_ismailenabled"]);
+                            mailEnable = Convert.ToBoolean(configEntities.Entities[0].Attributes["inv_ismailenabled"]);
                         }
                         // A missing inv_ismailenabled counts as off, so mail goes out only when
                         // the flag is present and true.
@@ -61,22 +61,22 @@ namespace Microsoft.Crm.Sdk.Samples
                         {
                             // An empty reasons field is left out of the record and matches no
                             // code.
-                            var reasons = Convert.ToString(userEntities.Entities[0].GetAttributeValue<object>("inv_reasons"));
+                            var reasons = Convert.ToString(configEntities.Entities[0].GetAttributeValue<object>("inv_reasons"));
                             // The reason list is compared whole against sm_code, so spaces around
                             // commas stop a match: "A, B" yields "A" and " B", and code "B" is
                             // skipped.
-                            var reason = reasons.Split(',');
+                            var reasonCodes = reasons.Split(',');
                             
                             Entity stockTracking = service.Retrieve("sm_stocktracking", id, new ColumnSet("inv_serialnumberslist", "sm_typecode", "sm_quantity", "inv_productid"));
-                            Guid typeClient = new Guid(((EntityReference)stockTracking.Attributes["sm_typecode"]).Id.ToString());
-                            Entity transferType = service.Retrieve("sm_transfertype", typeClient, new ColumnSet("sm_code", "sm_inwardoroutward"));
+                            Guid transferTypeId = new Guid(((EntityReference)stockTracking.Attributes["sm_typecode"]).Id.ToString());
+                            Entity transferType = service.Retrieve("sm_transfertype", transferTypeId, new ColumnSet("sm_code", "sm_inwardoroutward"));
                             var code = transferType.Attributes["sm_code"].ToString();
                             // Contains here is the LINQ sequence match on the split array, not a
                             // substring test on the raw string.
-                            if (reason.Contains(code))
+                            if (reasonCodes.Contains(code))
                             {
                                 var typeCode = ((EntityReference)stockTracking.Attributes["sm_typecode"]).Name.ToString();
-                                List<string> serializedSerialNumber = new List<string>();
+                                List<string> serialNumberList = new List<string>();
                                 var inputSerialNumber = "";
                                 if (stockTracking.Attributes.Contains("inv_serialnumberslist"))
                                 {
@@ -84,15 +84,15 @@ namespace Microsoft.Crm.Sdk.Samples
                                     // ["S1","S2"] becomes the text S1,S2 in the mail.
                                     serialNumbers = stockTracking.Attributes["inv_serialnumberslist"].ToString();                                        
                                     MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(serialNumbers));
-                                    DataContractJsonSerializer ser = new DataContractJsonSerializer(serializedSerialNumber.GetType());
-                                    serializedSerialNumber = ser.ReadObject(ms) as List<string>;
+                                    DataContractJsonSerializer ser = new DataContractJsonSerializer(serialNumberList.GetType());
+                                    serialNumberList = ser.ReadObject(ms) as List<string>;
                                     ms.Close();  
-                                    for (int i = 0; i < serializedSerialNumber.Count; i++)
+                                    for (int i = 0; i < serialNumberList.Count; i++)
                                     {
                                         if (i == 0)
-                                            inputSerialNumber = serializedSerialNumber[i];
+                                            inputSerialNumber = serialNumberList[i];
                                         else
-                                            inputSerialNumber = inputSerialNumber + ","+serializedSerialNumber[i]; 
+                                            inputSerialNumber = inputSerialNumber + ","+serialNumberList[i]; 
                                     }
                                         
                                 }
@@ -153,21 +153,21 @@ namespace Microsoft.Crm.Sdk.Samples
                                               } // from email  
                                          };
 
-                                var userIds = userEntities.Entities[0].Attributes["inv_userids"];
+                                var userIds = configEntities.Entities[0].Attributes["inv_userids"];
                                 var to = userIds.ToString();
                                 // inv_userids is a comma-separated list of systemuser GUIDs; one
                                 // blank or malformed entry makes Guid.Parse throw, and no mail
                                 // goes to anyone.
                                 var toIds = to.ToString().Split(',');
-                                var usersId = new Entity[toIds.Length];
+                                var toParty = new Entity[toIds.Length];
                                 for (int i = 0; i < toIds.Length; i++)
                                 {
-                                    Guid id1 = Guid.Parse(toIds[i]);
-                                    var customerObjId = new Entity("activityparty")
+                                    Guid recipientId = Guid.Parse(toIds[i]);
+                                    var recipient = new Entity("activityparty")
                                     {
-                                        ["partyid"] = new EntityReference("systemuser", id1)
+                                        ["partyid"] = new EntityReference("systemuser", recipientId)
                                     };
-                                    usersId[i] = customerObjId;
+                                    toParty[i] = recipient;
                                 }
                                 Entity email = new Entity();
                                 email.LogicalName = "email";
@@ -190,21 +190,21 @@ namespace Microsoft.Crm.Sdk.Samples
                                     "<div><br></div><div>Thank You,</div><div>" + WebUtility.HtmlEncode(Convert.ToString(username)) + "</div>" +
                                     "<div><br></div><div><br></div>";
                                 email["description"] = emailBody;
-                                email["to"] = usersId;
+                                email["to"] = toParty;
                                 email["from"] = from;
                                 email["actualdurationminutes"] = 1;
                                 // The email is first saved as an activity, then sent through
                                 // SendEmailRequest; IssueSend true asks the server to send it
                                 // rather than only mark it sent.
                                 Guid emailActivityId = service.Create(email);
-                                var cv = new SendEmailRequest();
-                                cv.EmailId = emailActivityId;
-                                cv.IssueSend = true;
+                                var sendEmailRequest = new SendEmailRequest();
+                                sendEmailRequest.EmailId = emailActivityId;
+                                sendEmailRequest.IssueSend = true;
                                 // An empty tracking token leaves the subject without a token
                                 // added.
-                                cv.TrackingToken = "";
+                                sendEmailRequest.TrackingToken = "";
 
-                                var sendMail = (SendEmailResponse)service.Execute(cv);
+                                var sendMail = (SendEmailResponse)service.Execute(sendEmailRequest);
                             }
                         }
                     }

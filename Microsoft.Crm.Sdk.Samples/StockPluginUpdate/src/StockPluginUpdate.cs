@@ -65,13 +65,13 @@ namespace Microsoft.Crm.Sdk.Samples
                         bool isWarehouseEnabled = false;
                         // Targets without salesorderid are ignored. The id is rebuilt from its
                         // text form, which is also kept for logging.
-                        Guid potentialId = new Guid(entity.Attributes["salesorderid"].ToString());
+                        Guid salesOrderId = new Guid(entity.Attributes["salesorderid"].ToString());
                         string tmpOrderId = entity.Attributes["salesorderid"].ToString();
 
                         #region Status of our order and get user id and username of plugin
                         // The order is read back rather than trusted from Target, because Target
                         // may carry only the changed columns.
-                        Entity tempOrder = service.Retrieve("salesorder", potentialId, new ColumnSet("statuscode", "ordernumber", "customerid", "name", "totalamount", "owninguser"));
+                        Entity tempOrder = service.Retrieve("salesorder", salesOrderId, new ColumnSet("statuscode", "ordernumber", "customerid", "name", "totalamount", "owninguser"));
                         int tempStatus = ((OptionSetValue)tempOrder.Attributes["statuscode"]).Value;
 
                         if (tempOrder.Attributes.Contains("owninguser"))
@@ -94,7 +94,7 @@ namespace Microsoft.Crm.Sdk.Samples
                         {
                             AttributeName = "inv_orderid",
                             Operator = ConditionOperator.Equal,
-                            Values = { potentialId }
+                            Values = { salesOrderId }
                         });
                         EntityCollection stockTrackingRecord = service.RetrieveMultiple(query);
 
@@ -154,7 +154,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                           {
                                             AttributeName = "salesorderid",
                                             Operator = ConditionOperator.Equal,
-                                            Values = {potentialId}
+                                            Values = {salesOrderId}
                                            },
                                             new ConditionExpression
                                           {
@@ -175,7 +175,7 @@ namespace Microsoft.Crm.Sdk.Samples
                             // These lines form the base list that stock is taken from. The bundle
                             // expansion below appends to this same collection and changes its
                             // quantities.
-                            EntityCollection products_Entity_bundle = service.RetrieveMultiple(bundlequery);
+                            EntityCollection orderLines = service.RetrieveMultiple(bundlequery);
 
                             bundlequery = new QueryExpression
                             {
@@ -191,7 +191,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                           {
                                             AttributeName = "salesorderid",
                                             Operator = ConditionOperator.Equal,
-                                            Values = {potentialId}
+                                            Values = {salesOrderId}
                                            },
                                             new ConditionExpression
                                           {
@@ -211,17 +211,17 @@ namespace Microsoft.Crm.Sdk.Samples
 
                             // These lines are the bundle headers. Each header's salesorderdetailid
                             // is used to find its child lines through parentbundleid.
-                            EntityCollection products_Entity = service.RetrieveMultiple(bundlequery);
+                            EntityCollection bundles = service.RetrieveMultiple(bundlequery);
 
-                            if (products_Entity.Entities.Count > 0)
+                            if (bundles.Entities.Count > 0)
                             {
-                                foreach (Entity product_Both in products_Entity.Entities)
+                                foreach (Entity bundle in bundles.Entities)
                                 {
-                                    string parentbundleid = Convert.ToString(product_Both.Attributes["salesorderdetailid"]);
-                                    Double Qty = Convert.ToDouble(product_Both.Attributes["quantity"]);
+                                    string parentbundleid = Convert.ToString(bundle.Attributes["salesorderdetailid"]);
+                                    Double bundleQty = Convert.ToDouble(bundle.Attributes["quantity"]);
                                     // A bundle with a quantity of zero or less contributes no
                                     // child quantities.
-                                    if (Qty > 0)
+                                    if (bundleQty > 0)
                                     {
 
                                         bundlequery = new QueryExpression
@@ -238,7 +238,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                     {
                                       AttributeName = "salesorderid",
                                       Operator = ConditionOperator.Equal,
-                                      Values = {potentialId}
+                                      Values = {salesOrderId}
                                      },
                                     new ConditionExpression
                                     {
@@ -264,21 +264,21 @@ namespace Microsoft.Crm.Sdk.Samples
                                         // Child lines are limited to this order and to the current
                                         // header. A child whose parentbundleid points at another
                                         // header is never counted twice.
-                                        EntityCollection products_Entity_Bundle_Items = service.RetrieveMultiple(bundlequery);
+                                        EntityCollection bundleItems = service.RetrieveMultiple(bundlequery);
 
-                                        if (products_Entity_Bundle_Items.Entities.Count > 0)
+                                        if (bundleItems.Entities.Count > 0)
                                         {
-                                            foreach (Entity product_Item in products_Entity_Bundle_Items.Entities)
+                                            foreach (Entity bundleItem in bundleItems.Entities)
                                             {
-                                                Double Qty1 = Convert.ToDouble(product_Item.Attributes["quantity"]);
+                                                Double itemQty = Convert.ToDouble(bundleItem.Attributes["quantity"]);
                                                 // Children with a quantity of zero or less are
                                                 // skipped, so they never enter the base list.
-                                                if (Qty1 > 0)
+                                                if (itemQty > 0)
                                                 {
-                                                    if (products_Entity_bundle.Entities.Count > 0)
+                                                    if (orderLines.Entities.Count > 0)
                                                     {
                                                         Boolean found = false;
-                                                        foreach (Entity _product_Entity_bundle in products_Entity_bundle.Entities)
+                                                        foreach (Entity orderLine in orderLines.Entities)
                                                         {
                                                             // Once a match is found, later lines are skipped.
                                                             // Only the first line with the same product id
@@ -289,17 +289,17 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                 // Products are matched by the Id of their product
                                                                 // references, compared as strings. Two lines of the
                                                                 // same product therefore count as one match.
-                                                                if (((EntityReference)_product_Entity_bundle.Attributes["productid"]).Id.ToString() == ((EntityReference)product_Item.Attributes["productid"]).Id.ToString())
+                                                                if (((EntityReference)orderLine.Attributes["productid"]).Id.ToString() == ((EntityReference)bundleItem.Attributes["productid"]).Id.ToString())
                                                                 {
                                                                     found = true;
-                                                                    Double Qty2 = Convert.ToDouble(_product_Entity_bundle.Attributes["quantity"]);
+                                                                    Double lineQty = Convert.ToDouble(orderLine.Attributes["quantity"]);
                                                                     // Bundle contents are folded into the base product
                                                                     // list. When a child product already has its own
                                                                     // line, its quantity grows by child quantity times
                                                                     // bundle quantity. Example: an existing line of 1, a
                                                                     // child quantity of 3 and a bundle quantity of 2
                                                                     // give 1 + 3 * 2 = 7.
-                                                                    _product_Entity_bundle.Attributes["quantity"] = (Qty2 + Qty1 * Qty);
+                                                                    orderLine.Attributes["quantity"] = (lineQty + itemQty * bundleQty);
                                                                 }
                                                             }
 
@@ -311,16 +311,16 @@ namespace Microsoft.Crm.Sdk.Samples
                                                             // child quantity of 3 in a bundle of 2 is stored as
                                                             // 6. This overwrites the attribute on the retrieved
                                                             // entity, which is used only in memory here.
-                                                            product_Item.Attributes["quantity"] = (Qty1 * Qty);
-                                                            products_Entity_bundle.Entities.Add(product_Item);
+                                                            bundleItem.Attributes["quantity"] = (itemQty * bundleQty);
+                                                            orderLines.Entities.Add(bundleItem);
                                                         }
                                                     }
                                                     else
                                                     {
                                                         // The same scaling applies when the base list was
                                                         // empty, so the first child seen starts the list.
-                                                        product_Item.Attributes["quantity"] = (Qty1 * Qty);
-                                                        products_Entity_bundle.Entities.Add(product_Item);
+                                                        bundleItem.Attributes["quantity"] = (itemQty * bundleQty);
+                                                        orderLines.Entities.Add(bundleItem);
                                                     }
                                                 }
                                             }
@@ -329,13 +329,13 @@ namespace Microsoft.Crm.Sdk.Samples
                                 }
                             }
 
-                            if (products_Entity_bundle.Entities.Count > 0)
+                            if (orderLines.Entities.Count > 0)
                             {
-                                foreach (Entity product_Entity in products_Entity_bundle.Entities)
+                                foreach (Entity product_Entity in orderLines.Entities)
                                 {
 
-                                    Guid productid1 = new Guid(((EntityReference)product_Entity.Attributes["productid"]).Id.ToString());
-                                    Entity product = service.Retrieve("product", productid1, new ColumnSet("sm_managestock", "new_stock", "sm_totaloutward", "inv_hasserialnumber"));
+                                    Guid productId = new Guid(((EntityReference)product_Entity.Attributes["productid"]).Id.ToString());
+                                    Entity product = service.Retrieve("product", productId, new ColumnSet("sm_managestock", "new_stock", "sm_totaloutward", "inv_hasserialnumber"));
                                     if (product.Attributes.Contains("sm_managestock"))
                                     {
                                         string isStockManaged = product.Attributes["sm_managestock"].ToString();
@@ -401,13 +401,13 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                   {
                                                                     AttributeName = "inv_productid",
                                                                     Operator = ConditionOperator.Equal,
-                                                                    Values = {productid1.ToString().ToLower()}
+                                                                    Values = {productId.ToString().ToLower()}
                                                                     },
                                                                    new ConditionExpression
                                                                   {
                                                                     AttributeName = "inv_order",
                                                                     Operator = ConditionOperator.Equal,
-                                                                    Values = {potentialId}
+                                                                    Values = {salesOrderId}
                                                                     }
                                                                 }
                                                             }
@@ -439,7 +439,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                 {
                                                                     Entity smStockTracking = new Entity("sm_stocktracking");
 
-                                                                    smStockTracking["inv_productid"] = new EntityReference("product", productid1);
+                                                                    smStockTracking["inv_productid"] = new EntityReference("product", productId);
                                                                     smStockTracking["inv_orderid"] = new EntityReference("salesorder", new Guid(orderId));
                                                                     smStockTracking["sm_quantity"] = Convert.ToDecimal(jsonobj[j].SelectedQty.ToString());
                                                                     // The warehouse and supplier ids in the JSON must
@@ -519,7 +519,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                     {
                                       AttributeName = "inv_productid",
                                       Operator = ConditionOperator.Equal,
-                                       Values = {productid1}
+                                       Values = {productId}
                                      },
                                      new ConditionExpression
                                     {
@@ -577,7 +577,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
                                                         Entity smStockTracking = new Entity("sm_stocktracking");
 
-                                                        smStockTracking["inv_productid"] = new EntityReference("product", productid1);
+                                                        smStockTracking["inv_productid"] = new EntityReference("product", productId);
                                                         smStockTracking["inv_orderid"] = new EntityReference("salesorder", new Guid(entity.Attributes["salesorderid"].ToString()));
                                                         // Serial-number products are logged as one record
                                                         // for the whole line quantity, with no warehouse or
@@ -648,8 +648,8 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                     FilterOperator = LogicalOperator.And,
                                                                     Conditions =
                                                                             {
-                                                                              new ConditionExpression("inv_orderid", ConditionOperator.Equal,potentialId),
-                                                                              new ConditionExpression("inv_productid", ConditionOperator.Equal,productid1.ToString())
+                                                                              new ConditionExpression("inv_orderid", ConditionOperator.Equal,salesOrderId),
+                                                                              new ConditionExpression("inv_productid", ConditionOperator.Equal,productId.ToString())
                                                                             }
                                                                 });
 
@@ -690,8 +690,8 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                             serialNumbers["inv_stocktrackingid"] = new EntityReference("sm_stocktracking", stockTrackingId);
                                                                             service.Update(serialNumbers);
                                                                         }
-                                                                        DataContractJsonSerializer obj = new DataContractJsonSerializer(typeof(AllSerialNumbers));
-                                                                        obj.WriteObject(ms, serialObj);
+                                                                        DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(AllSerialNumbers));
+                                                                        serializer.WriteObject(ms, serialObj);
                                                                         // The serializer writes UTF-8, so the bytes are
                                                                         // decoded as UTF-8.
                                                                         json = System.Text.Encoding.UTF8.GetString(ms.ToArray());
@@ -769,7 +769,7 @@ namespace Microsoft.Crm.Sdk.Samples
                             // A credit or debit entry is written only when at least one product
                             // line exists after bundle expansion. Whether stock was managed for
                             // those products does not matter.
-                            if (products_Entity_bundle.Entities.Count > 0)
+                            if (orderLines.Entities.Count > 0)
                             {
                                 //Credit Debit
                                 var query_pluginconfiguration = new QueryExpression("inv_pluginconfiguration")
@@ -858,7 +858,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                           {
                                             AttributeName = "salesorderid",
                                             Operator = ConditionOperator.Equal,
-                                            Values = {potentialId}
+                                            Values = {salesOrderId}
                                            },
                                             new ConditionExpression
                                           {
@@ -876,7 +876,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 }
                             };
 
-                            EntityCollection products_Entity_bundle = service.RetrieveMultiple(bundlequery);
+                            EntityCollection orderLines = service.RetrieveMultiple(bundlequery);
 
                             bundlequery = new QueryExpression
                             {
@@ -892,7 +892,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                           {
                                             AttributeName = "salesorderid",
                                             Operator = ConditionOperator.Equal,
-                                            Values = {potentialId}
+                                            Values = {salesOrderId}
                                            },
                                             new ConditionExpression
                                           {
@@ -910,14 +910,14 @@ namespace Microsoft.Crm.Sdk.Samples
                                 }
                             };
 
-                            EntityCollection products_Entity = service.RetrieveMultiple(bundlequery);
-                            if (products_Entity.Entities.Count > 0)
+                            EntityCollection bundles = service.RetrieveMultiple(bundlequery);
+                            if (bundles.Entities.Count > 0)
                             {
-                                foreach (Entity product_Both in products_Entity.Entities)
+                                foreach (Entity bundle in bundles.Entities)
                                 {
-                                    string parentbundleid = Convert.ToString(product_Both.Attributes["salesorderdetailid"]);
-                                    Double Qty = Convert.ToDouble(product_Both.Attributes["quantity"]);
-                                    if (Qty > 0)
+                                    string parentbundleid = Convert.ToString(bundle.Attributes["salesorderdetailid"]);
+                                    Double bundleQty = Convert.ToDouble(bundle.Attributes["quantity"]);
+                                    if (bundleQty > 0)
                                     {
 
                                         bundlequery = new QueryExpression
@@ -934,7 +934,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                     {
                                       AttributeName = "salesorderid",
                                       Operator = ConditionOperator.Equal,
-                                      Values = {potentialId}
+                                      Values = {salesOrderId}
                                      },
                                     new ConditionExpression
                                     {
@@ -957,41 +957,41 @@ namespace Microsoft.Crm.Sdk.Samples
                                             }
                                         };
 
-                                        EntityCollection products_Entity_Bundle_Items = service.RetrieveMultiple(bundlequery);
+                                        EntityCollection bundleItems = service.RetrieveMultiple(bundlequery);
 
-                                        if (products_Entity_Bundle_Items.Entities.Count > 0)
+                                        if (bundleItems.Entities.Count > 0)
                                         {
-                                            foreach (Entity product_Item in products_Entity_Bundle_Items.Entities)
+                                            foreach (Entity bundleItem in bundleItems.Entities)
                                             {
-                                                Double Qty1 = Convert.ToDouble(product_Item.Attributes["quantity"]);
-                                                if (Qty1 > 0)
+                                                Double itemQty = Convert.ToDouble(bundleItem.Attributes["quantity"]);
+                                                if (itemQty > 0)
                                                 {
-                                                    if (products_Entity_bundle.Entities.Count > 0)
+                                                    if (orderLines.Entities.Count > 0)
                                                     {
                                                         Boolean found = false;
-                                                        foreach (Entity _product_Entity_bundle in products_Entity_bundle.Entities)
+                                                        foreach (Entity orderLine in orderLines.Entities)
                                                         {
                                                             if (!found)
                                                             {
-                                                                if (((EntityReference)_product_Entity_bundle.Attributes["productid"]).Id.ToString() == ((EntityReference)product_Item.Attributes["productid"]).Id.ToString())
+                                                                if (((EntityReference)orderLine.Attributes["productid"]).Id.ToString() == ((EntityReference)bundleItem.Attributes["productid"]).Id.ToString())
                                                                 {
                                                                     found = true;
-                                                                    Double Qty2 = Convert.ToDouble(_product_Entity_bundle.Attributes["quantity"]);
-                                                                    _product_Entity_bundle.Attributes["quantity"] = (Qty2 + Qty1 * Qty);
+                                                                    Double lineQty = Convert.ToDouble(orderLine.Attributes["quantity"]);
+                                                                    orderLine.Attributes["quantity"] = (lineQty + itemQty * bundleQty);
                                                                 }
                                                             }
 
                                                         }
                                                         if (!found)
                                                         {
-                                                            product_Item.Attributes["quantity"] = (Qty1 * Qty);
-                                                            products_Entity_bundle.Entities.Add(product_Item);
+                                                            bundleItem.Attributes["quantity"] = (itemQty * bundleQty);
+                                                            orderLines.Entities.Add(bundleItem);
                                                         }
                                                     }
                                                     else
                                                     {
-                                                        product_Item.Attributes["quantity"] = (Qty1 * Qty);
-                                                        products_Entity_bundle.Entities.Add(product_Item);
+                                                        bundleItem.Attributes["quantity"] = (itemQty * bundleQty);
+                                                        orderLines.Entities.Add(bundleItem);
                                                     }
                                                 }
                                             }
@@ -1000,14 +1000,14 @@ namespace Microsoft.Crm.Sdk.Samples
                                 }
                             }
 
-                            if (products_Entity_bundle.Entities.Count > 0)
+                            if (orderLines.Entities.Count > 0)
                             {
-                                foreach (Entity product_Entity in products_Entity_bundle.Entities)
+                                foreach (Entity product_Entity in orderLines.Entities)
                                 {
-                                    Guid productid1 = new Guid(((EntityReference)product_Entity.Attributes["productid"]).Id.ToString());
+                                    Guid productId = new Guid(((EntityReference)product_Entity.Attributes["productid"]).Id.ToString());
                                     // A product without sm_managestock is passed over, as on
                                     // fulfilment.
-                                    Entity product = service.Retrieve("product", productid1, new ColumnSet("sm_managestock", "new_stock", "sm_totalinward", "inv_hasserialnumber"));
+                                    Entity product = service.Retrieve("product", productId, new ColumnSet("sm_managestock", "new_stock", "sm_totalinward", "inv_hasserialnumber"));
 
                                     string isStockManaged = Convert.ToString(product.GetAttributeValue<object>("sm_managestock"));
                                     if (isStockManaged == "True")
@@ -1025,8 +1025,8 @@ namespace Microsoft.Crm.Sdk.Samples
                                             // fulfilment, it is not started from zero.
                                             if (product.Attributes.Contains("sm_totalinward"))
                                             {
-                                                Object tmptotaloutward = product.Attributes["sm_totalinward"];
-                                                Double totalinward = Convert.ToDouble(tmptotaloutward) + Convert.ToDouble(tmpQty);
+                                                Object tmptotalinward = product.Attributes["sm_totalinward"];
+                                                Double totalinward = Convert.ToDouble(tmptotalinward) + Convert.ToDouble(tmpQty);
                                                 product["sm_totalinward"] = totalinward;
                                             }
                                             product["new_stock"] = stock;
@@ -1051,13 +1051,13 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                   {
                                                                     AttributeName = "inv_productid",
                                                                     Operator = ConditionOperator.Equal,
-                                                                    Values = {productid1.ToString().ToLower()}
+                                                                    Values = {productId.ToString().ToLower()}
                                                                     },
                                                                    new ConditionExpression
                                                                   {
                                                                     AttributeName = "inv_order",
                                                                     Operator = ConditionOperator.Equal,
-                                                                    Values = {potentialId}
+                                                                    Values = {salesOrderId}
                                                                     }
                                                                 }
                                                         }
@@ -1084,7 +1084,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                             {
                                                                 Entity smStockTracking = new Entity("sm_stocktracking");
 
-                                                                smStockTracking["inv_productid"] = new EntityReference("product", productid1);
+                                                                smStockTracking["inv_productid"] = new EntityReference("product", productId);
                                                                 smStockTracking["inv_orderid"] = new EntityReference("salesorder", new Guid(orderId));
                                                                 smStockTracking["sm_quantity"] = Convert.ToDecimal(jsonobj[j].SelectedQty.ToString());
                                                                 smStockTracking["inv_warehouse"] = new EntityReference("inv_warehouse", new Guid(jsonobj[j].WarehouseId.ToString()));
@@ -1149,7 +1149,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                     {
                                       AttributeName = "inv_productid",
                                       Operator = ConditionOperator.Equal,
-                                       Values = {productid1}
+                                       Values = {productId}
                                      },
                                      new ConditionExpression
                                     {
@@ -1201,7 +1201,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
                                                     Entity smStockTracking = new Entity("sm_stocktracking");
 
-                                                    smStockTracking["inv_productid"] = new EntityReference("product", productid1);
+                                                    smStockTracking["inv_productid"] = new EntityReference("product", productId);
                                                     smStockTracking["inv_orderid"] = new EntityReference("salesorder", new Guid(entity.Attributes["salesorderid"].ToString()));
                                                     smStockTracking["sm_quantity"] = Convert.ToDecimal(tmpQty.ToString());
 
@@ -1264,8 +1264,8 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                 FilterOperator = LogicalOperator.And,
                                                                 Conditions =
                                                                         {
-                                                                          new ConditionExpression("inv_orderid", ConditionOperator.Equal,potentialId),
-                                                                          new ConditionExpression("inv_productid", ConditionOperator.Equal,productid1.ToString())
+                                                                          new ConditionExpression("inv_orderid", ConditionOperator.Equal,salesOrderId),
+                                                                          new ConditionExpression("inv_productid", ConditionOperator.Equal,productId.ToString())
                                                                         }
                                                             });
 
@@ -1313,8 +1313,8 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                         serialNumbers["inv_stocktrackingid"] = new EntityReference("sm_stocktracking", stockTrackingId);
                                                                         service.Update(serialNumbers);
                                                                     }
-                                                                    DataContractJsonSerializer obj = new DataContractJsonSerializer(typeof(AllSerialNumbers));
-                                                                    obj.WriteObject(ms, serialObj);
+                                                                    DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(AllSerialNumbers));
+                                                                    serializer.WriteObject(ms, serialObj);
                                                                     json = System.Text.Encoding.UTF8.GetString(ms.ToArray());
                                                                     serialNumbersJson = json.ToString().Replace("{\"SNO\":", "");
                                                                     serialNumbersJson = serialNumbersJson.Remove(serialNumbersJson.Length - 1);
@@ -1371,7 +1371,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 }
                             }
 
-                            if (products_Entity_bundle.Entities.Count > 0)
+                            if (orderLines.Entities.Count > 0)
                             {
                                 //Credit Debit
                                 var query_pluginconfiguration = new QueryExpression("inv_pluginconfiguration")
@@ -1435,11 +1435,11 @@ namespace Microsoft.Crm.Sdk.Samples
                         {
                             // Re-reading with a single column keeps the update limited to the
                             // cancel date.
-                            Entity smStockTracking3 = service.Retrieve("salesorder", potentialId, new ColumnSet("inv_canceleddate"));
+                            Entity cancelledOrder = service.Retrieve("salesorder", salesOrderId, new ColumnSet("inv_canceleddate"));
 
-                            smStockTracking3["inv_canceleddate"] = DateTime.Now;
+                            cancelledOrder["inv_canceleddate"] = DateTime.Now;
 
-                            service.Update(smStockTracking3);
+                            service.Update(cancelledOrder);
                         }
                     }
 

@@ -142,19 +142,19 @@ namespace Microsoft.Crm.Sdk.Samples
                             DataCollection<Entity> orderProductCollection = service.RetrieveMultiple(query).Entities;
                             if (orderProductCollection.Count > 0)
                             {
-                                List<Entity> filterArray = new List<Entity>();
+                                List<Entity> bundleArray = new List<Entity>();
 
                                 // Type 2 rows are collected separately, so that bundled rows can
                                 // look up their parent's quantity through parentbundleid and
                                 // salesorderdetailid.
-                                filterArray = (List<Entity>)(from t in orderProductCollection
+                                bundleArray = (List<Entity>)(from t in orderProductCollection
                                                              where (((OptionSetValue)t.Attributes["producttypecode"]).Value == 2)
                                                              select t).ToList<Entity>();
 
 
                                 // When the order has no type 2 rows, no merging is needed and
                                 // every row is checked as it stands.
-                                if (filterArray != null && filterArray.Count > 0)
+                                if (bundleArray != null && bundleArray.Count > 0)
                                 {
                                     foreach (var orderProduct in orderProductCollection)
                                     {
@@ -178,10 +178,10 @@ namespace Microsoft.Crm.Sdk.Samples
 
                                                 if (productCount == 0)
                                                 {
-                                                    int count1 = (from t in orderProductArray
+                                                    int mergedCount = (from t in orderProductArray
                                                                   where ((EntityReference)t.Attributes["productid"]).Id.ToString() == ((EntityReference)((Entity)orderProduct).Attributes["productid"]).Id.ToString()
                                                                   select t).Count<Entity>();
-                                                    if (count1 == 0)
+                                                    if (mergedCount == 0)
                                                     {
                                                         List<Entity> sameProductList = new List<Entity>();
                                                         sameProductList = (from t in orderProductCollection
@@ -212,12 +212,12 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                 {
                                                                     parentRow.Attributes["priceperunit"] = new Money(Convert.ToDecimal(((Money)sameProductList[i].Attributes["priceperunit"]).Value));
                                                                 }
-                                                                List<Entity> kitChildCollection = new List<Entity>();
-                                                                kitChildCollection = (from t in filterArray
+                                                                List<Entity> parentBundleCollection = new List<Entity>();
+                                                                parentBundleCollection = (from t in bundleArray
                                                                                       where Convert.ToString(t.Attributes["salesorderdetailid"]).Equals(Convert.ToString(sameProductList[i].Attributes["parentbundleid"]))
                                                                                       select t).ToList<Entity>();
 
-                                                                if (kitChildCollection != null && kitChildCollection.Count > 0 && kitChildCollection[0].Attributes.Contains("quantity"))
+                                                                if (parentBundleCollection != null && parentBundleCollection.Count > 0 && parentBundleCollection[0].Attributes.Contains("quantity"))
                                                                 {
 
                                                                     // A component's quantity is multiplied by the
@@ -225,7 +225,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                     // For example, a bundle row with quantity 2 and a
                                                                     // component quantity of 3 adds 6 to the merged
                                                                     // total.
-                                                                    parentRow.Attributes["quantity"] = Convert.ToDouble(parentRow.Attributes["quantity"]) + (Convert.ToDouble(kitChildCollection[0].Attributes["quantity"]) * (i > 0 ? Convert.ToDouble(sameProductList[i].Attributes["quantity"]) : quantity));
+                                                                    parentRow.Attributes["quantity"] = Convert.ToDouble(parentRow.Attributes["quantity"]) + (Convert.ToDouble(parentBundleCollection[0].Attributes["quantity"]) * (i > 0 ? Convert.ToDouble(sameProductList[i].Attributes["quantity"]) : quantity));
                                                                 }
                                                                 else
                                                                 {
@@ -244,10 +244,10 @@ namespace Microsoft.Crm.Sdk.Samples
                                                 // Each product is merged only once. Later rows of
                                                 // the same product find it already in
                                                 // orderProductArray and are skipped.
-                                                int count1 = (from t in orderProductArray
+                                                int mergedCount = (from t in orderProductArray
                                                               where ((EntityReference)t.Attributes["productid"]).Id.ToString() == ((EntityReference)((Entity)orderProduct).Attributes["productid"]).Id.ToString()
                                                               select t).Count<Entity>();
-                                                if (count1 == 0)
+                                                if (mergedCount == 0)
                                                 {
                                                     List<Entity> sameProductList = new List<Entity>();
                                                     // Every row of this product is gathered, including
@@ -275,24 +275,24 @@ namespace Microsoft.Crm.Sdk.Samples
                                                             }
                                                             if (sameProductList[i].Attributes.Contains("parentbundleid") && sameProductList[i].Attributes["parentbundleid"] != null && Convert.ToString(sameProductList[i].Attributes["parentbundleid"]) != "" && ((OptionSetValue)sameProductList[i].Attributes["producttypecode"]).Value == 3)
                                                             {
-                                                                List<Entity> kitChildCollection = new List<Entity>();
-                                                                kitChildCollection = (from t in filterArray
+                                                                List<Entity> parentBundleCollection = new List<Entity>();
+                                                                parentBundleCollection = (from t in bundleArray
                                                                                       where Convert.ToString(t.Attributes["salesorderdetailid"]).Equals(Convert.ToString(sameProductList[i].Attributes["parentbundleid"]))
                                                                                       select t).ToList<Entity>();
 
-                                                                if (kitChildCollection != null && kitChildCollection.Count > 0 && kitChildCollection[0].Attributes.Contains("quantity"))
+                                                                if (parentBundleCollection != null && parentBundleCollection.Count > 0 && parentBundleCollection[0].Attributes.Contains("quantity"))
                                                                 {
 
                                                                     // As above, a bundled row counts its own quantity
                                                                     // multiplied by the quantity of its type 2 parent
                                                                     // row. For example, a parent of 4 and a component of
                                                                     // 1 adds 4.
-                                                                    parentRow.Attributes["quantity"] = Convert.ToDouble(parentRow.Attributes["quantity"]) + (Convert.ToDouble(kitChildCollection[0].Attributes["quantity"]) * (i > 0 ? Convert.ToDouble(sameProductList[i].Attributes["quantity"]) : quantity));
+                                                                    parentRow.Attributes["quantity"] = Convert.ToDouble(parentRow.Attributes["quantity"]) + (Convert.ToDouble(parentBundleCollection[0].Attributes["quantity"]) * (i > 0 ? Convert.ToDouble(sameProductList[i].Attributes["quantity"]) : quantity));
                                                                 }
                                                                 else
                                                                 {
                                                                     // When the parent bundle row cannot be found in
-                                                                    // filterArray, the row's own quantity is added
+                                                                    // bundleArray, the row's own quantity is added
                                                                     // unscaled.
                                                                     parentRow.Attributes["quantity"] = Convert.ToDouble(parentRow.Attributes["quantity"]) + (i > 0 ? Convert.ToDouble(sameProductList[i].Attributes["quantity"]) : quantity);
                                                                 }
@@ -429,7 +429,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                     // check has failed.
                                                     if (errorCode == 0) {
                                                         //----------Check whether all linked serial number is selected in Order-----------//
-                                                        QueryExpression query01 = new QueryExpression
+                                                        QueryExpression linkedSerialNumberQuery = new QueryExpression
                                                         {
                                                             Distinct = false,
                                                             EntityName = "inv_linkedserialnumbers",
@@ -448,20 +448,20 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                 }
                                                             }
                                                         };
-                                                        query01.Criteria.Conditions.Add(new ConditionExpression()
+                                                        linkedSerialNumberQuery.Criteria.Conditions.Add(new ConditionExpression()
                                                         {
                                                             AttributeName = "inv_productid",
                                                             Operator = ConditionOperator.Equal,
                                                             Values = { currentProductReference }
                                                         });
-                                                        DataCollection<Entity> serialnNmberCollection = service.RetrieveMultiple(query01).Entities;
+                                                        DataCollection<Entity> serialNumberCollection = service.RetrieveMultiple(linkedSerialNumberQuery).Entities;
 
                                                         // The number of linked serial number records must
                                                         // equal the aggregated quantity exactly. For
                                                         // example, an order of 3 needs exactly 3 linked
                                                         // records, and a fractional quantity can never
                                                         // match.
-                                                        if ((serialnNmberCollection.Count() == 0 || !(serialnNmberCollection.Count() == orderProductQty)))
+                                                        if ((serialNumberCollection.Count() == 0 || !(serialNumberCollection.Count() == orderProductQty)))
                                                         {
                                                             errorCode = 3;
                                                         }
