@@ -72,9 +72,9 @@ namespace addSerialNumbers
                                         // missing attribute throws KeyNotFoundException and a
                                         // non-lookup value throws InvalidCastException, both
                                         // reported through the catch below.
-                                        Guid ProdId = new Guid(((EntityReference)entity.Attributes["inv_productid"]).Id.ToString());
-                                        Guid suppId = new Guid(((EntityReference)entity.Attributes["inv_supplier"]).Id.ToString());
-                                        Guid warId = new Guid(((EntityReference)entity.Attributes["inv_warehouse"]).Id.ToString());
+                                        Guid ProdId = ((EntityReference)entity.Attributes["inv_productid"]).Id;
+                                        Guid suppId = ((EntityReference)entity.Attributes["inv_supplier"]).Id;
+                                        Guid warId = ((EntityReference)entity.Attributes["inv_warehouse"]).Id;
 
                                         // A JSON null deserializes to null and an empty array to
                                         // no items; both create nothing.
@@ -115,7 +115,7 @@ namespace addSerialNumbers
                                                     snomodeltrack["inv_isinward"] =  true;
                                                     snomodeltrack["inv_productid"] = new EntityReference("product", ProdId);
                                                     snomodeltrack["inv_serialnumber"] = sernolist[i];
-                                                    var snotrackid = service.Create(snomodeltrack);
+                                                    service.Create(snomodeltrack);
                                                 }
                                             }
                                         }
@@ -151,9 +151,9 @@ namespace addSerialNumbers
                                         sernoidlist = (List<string>)jsonSerializer.ReadObject(memoryStream);
                                     }
 
-                                    Guid ProdId = new Guid(((EntityReference)entity.Attributes["inv_productid"]).Id.ToString());
-                                    Guid suppId = new Guid(((EntityReference)entity.Attributes["inv_supplier"]).Id.ToString());
-                                    Guid warId = new Guid(((EntityReference)entity.Attributes["inv_warehouse"]).Id.ToString());
+                                    Guid ProdId = ((EntityReference)entity.Attributes["inv_productid"]).Id;
+                                    Guid suppId = ((EntityReference)entity.Attributes["inv_supplier"]).Id;
+                                    Guid warId = ((EntityReference)entity.Attributes["inv_warehouse"]).Id;
 
                                     if(sernoidlist != null)
                                     {
@@ -196,7 +196,7 @@ namespace addSerialNumbers
                                                 // inv_serialnumberids, this index throws partway
                                                 // through the loop.
                                                 snomodeltrack["inv_serialnumber"] = sernolist[i];
-                                                var snotrackid = service.Create(snomodeltrack);
+                                                service.Create(snomodeltrack);
                                             }
                                         }
                                     }
@@ -232,9 +232,9 @@ namespace addSerialNumbers
 
 
 
-                                        Guid ProdId = new Guid(((EntityReference)entity.Attributes["inv_productid"]).Id.ToString());
-                                        Guid suppId = new Guid(((EntityReference)entity.Attributes["inv_supplier"]).Id.ToString());
-                                        Guid warId = new Guid(((EntityReference)entity.Attributes["inv_warehouse"]).Id.ToString());
+                                        Guid ProdId = ((EntityReference)entity.Attributes["inv_productid"]).Id;
+                                        Guid suppId = ((EntityReference)entity.Attributes["inv_supplier"]).Id;
+                                        Guid warId = ((EntityReference)entity.Attributes["inv_warehouse"]).Id;
 
                                         if (sernolist != null)
                                         {
@@ -266,7 +266,7 @@ namespace addSerialNumbers
                                                     snomodeltrack["inv_isinward"] = true;
                                                     snomodeltrack["inv_productid"] = new EntityReference("product", ProdId);
                                                     snomodeltrack["inv_serialnumber"] = sernolist[i];
-                                                    var snotrackid = service.Create(snomodeltrack);
+                                                    service.Create(snomodeltrack);
                                                 }
                                             }
                                         }

@@ -27,7 +27,6 @@ namespace Microsoft.Crm.Sdk.Samples
                     {
                         return;
                     }
-                    string entityName = poInvoice.LogicalName;
                     // Indexing Attributes throws KeyNotFoundException if the field is absent from
                     // the Target, which the catch turns into a plug-in error.
                     var poInvoiceId = poInvoice.Attributes["new_poinvoiceid"].ToString();

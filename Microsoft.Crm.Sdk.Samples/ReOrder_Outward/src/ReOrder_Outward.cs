@@ -87,7 +87,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                 // The supplier lookup must be set when reordering is
                                                 // enabled. Otherwise the lookup throws, and the
                                                 // error is reported through the general catch.
-                                                Guid SupplierId = new Guid(((EntityReference)product.Attributes["inv_supplierid"]).Id.ToString());
+                                                Guid SupplierId = ((EntityReference)product.Attributes["inv_supplierid"]).Id;
                                                 string status = "New";
                                                 // If On-hand stock is less than reorder quantity then add record of PO respective to Supplier and items
                                                 decimal reorderQuantity = Convert.ToDecimal(product.Attributes["inv_reorderquantity"].ToString());
@@ -247,7 +247,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                             // system user ids. A value that is not a valid id
                                                             // makes Guid.Parse throw, and the general catch
                                                             // reports it.
-                                                            string[] guidArray = userIds.ToString().Split(',');
+                                                            string[] guidArray = userIds.Split(',');
                                                             // The array is sized to the list, so every slot is
                                                             // filled by the loop below.
                                                             Entity[] toParty = new Entity[guidArray.Length];                                                       
@@ -289,7 +289,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                             // it as sent.
                                                             sendEmailRequest.IssueSend = true;
                                                             sendEmailRequest.TrackingToken = "";
-                                                            var resp = (SendEmailResponse)service.Execute(sendEmailRequest);
+                                                            service.Execute(sendEmailRequest);
                                                         }
 
                                                     }

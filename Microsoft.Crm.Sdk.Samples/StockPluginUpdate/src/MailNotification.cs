@@ -68,7 +68,7 @@ namespace Microsoft.Crm.Sdk.Samples
                             var reasonCodes = reasons.Split(',');
                             
                             Entity stockTracking = service.Retrieve("sm_stocktracking", id, new ColumnSet("inv_serialnumberslist", "sm_typecode", "sm_quantity", "inv_productid"));
-                            Guid transferTypeId = new Guid(((EntityReference)stockTracking.Attributes["sm_typecode"]).Id.ToString());
+                            Guid transferTypeId = ((EntityReference)stockTracking.Attributes["sm_typecode"]).Id;
                             Entity transferType = service.Retrieve("sm_transfertype", transferTypeId, new ColumnSet("sm_code", "sm_inwardoroutward"));
                             var code = transferType.Attributes["sm_code"].ToString();
                             // Contains here is the LINQ sequence match on the split array, not a
@@ -102,7 +102,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 // shows as 12.35 and 5.00 shows as 5. N2 adds group separators, so
                                 // the parse back relies on the same culture reading them.
                                 var inputQuantity = Convert.ToDouble(quantity.ToString("N2")).ToString();
-                                Guid productId = new Guid(((EntityReference)stockTracking.Attributes["inv_productid"]).Id.ToString());
+                                Guid productId = ((EntityReference)stockTracking.Attributes["inv_productid"]).Id;
                                 Entity product = service.Retrieve("product", productId, new ColumnSet("name", "new_stock", "sm_totalinward", "sm_totaloutward"));
                                 var productName = product.Attributes["name"].ToString();
                                 // A missing stock or total field leaves its value as an empty
@@ -158,7 +158,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 // inv_userids is a comma-separated list of systemuser GUIDs; one
                                 // blank or malformed entry makes Guid.Parse throw, and no mail
                                 // goes to anyone.
-                                var toIds = to.ToString().Split(',');
+                                var toIds = to.Split(',');
                                 var toParty = new Entity[toIds.Length];
                                 for (int i = 0; i < toIds.Length; i++)
                                 {
@@ -204,7 +204,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 // added.
                                 sendEmailRequest.TrackingToken = "";
 
-                                var sendMail = (SendEmailResponse)service.Execute(sendEmailRequest);
+                                service.Execute(sendEmailRequest);
                             }
                         }
                     }

@@ -132,7 +132,7 @@ namespace Microsoft.Crm.Sdk.Samples
                         EntityCollection _pluginconfiguration = service.RetrieveMultiple(query);
                         // The flag is true when at least one configuration record has warehouses
                         // enabled.
-                        isWarehouseEnabled = _pluginconfiguration.Entities.Count > 0 ? true : false;
+                        isWarehouseEnabled = _pluginconfiguration.Entities.Count > 0;
                         #endregion
 
                         #region When Order is Fulfilled
@@ -334,7 +334,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 foreach (Entity product_Entity in orderLines.Entities)
                                 {
 
-                                    Guid productId = new Guid(((EntityReference)product_Entity.Attributes["productid"]).Id.ToString());
+                                    Guid productId = ((EntityReference)product_Entity.Attributes["productid"]).Id;
                                     Entity product = service.Retrieve("product", productId, new ColumnSet("sm_managestock", "new_stock", "sm_totaloutward", "inv_hasserialnumber"));
                                     if (product.Attributes.Contains("sm_managestock"))
                                     {
@@ -549,9 +549,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                         // combination. When none exists, no supplier record
                                                                         // is created.
                                                                         Guid supplierTrackingId = new Guid(supplierTrackingRecord.Entities[0].Attributes["inv_suppliertrackingid"].ToString());
-                                                                        Decimal oldQty;
-                                                                        oldQty = new Decimal();
-                                                                        oldQty = Convert.ToDecimal(supplierTrackingRecord.Entities[0].Attributes["inv_quantity"].ToString());
+                                                                        Decimal oldQty = Convert.ToDecimal(supplierTrackingRecord.Entities[0].Attributes["inv_quantity"].ToString());
                                                                         // Example: a supplier quantity of 20 and a selected
                                                                         // quantity of 5 leave 15. There is no floor, so the
                                                                         // result can go negative.
@@ -560,7 +558,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                         // The record is fetched again so that the update
                                                                         // sends only the quantity column.
                                                                         Entity supptrackingrecord = service.Retrieve("inv_suppliertracking", supplierTrackingId, new ColumnSet("inv_quantity"));
-                                                                        supptrackingrecord["inv_quantity"] = Convert.ToDecimal(quantity.ToString());
+                                                                        supptrackingrecord["inv_quantity"] = quantity;
 
                                                                         service.Update(supptrackingrecord);
                                                                     }
@@ -681,7 +679,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                                 serialObj.WarehouseId.Add("");
                                                                             }
 
-                                                                            Guid serialnumId = new Guid(((EntityReference)_linkedserialNoRecord.Attributes["inv_serialnumberid"]).Id.ToString());
+                                                                            Guid serialnumId = ((EntityReference)_linkedserialNoRecord.Attributes["inv_serialnumberid"]).Id;
                                                                             // Fulfilment marks each serial as used and out of
                                                                             // stock.
                                                                             Entity serialNumbers = service.Retrieve("inv_serialnumbers", serialnumId, new ColumnSet("inv_isorderfulfilled", "inv_instock"));
@@ -700,7 +698,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                         // dropped. The stored list therefore begins with the
                                                                         // SNO array, followed by whatever members the
                                                                         // serializer wrote after it.
-                                                                        serialNumbersJson = json.ToString().Replace("{\"SNO\":", "");
+                                                                        serialNumbersJson = json.Replace("{\"SNO\":", "");
                                                                         serialNumbersJson = serialNumbersJson.Remove(serialNumbersJson.Length - 1);
 
 
@@ -721,7 +719,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                             Entity ent = new Entity("inv_serialnumbertracking");
                                                                             ent["inv_stocktrackingid"] = new EntityReference("sm_stocktracking", stockTrackingId);
                                                                             ent["inv_serialnumberid"] = new EntityReference("inv_serialnumbers", new Guid(serialObj.SNOId[j]));
-                                                                            ent["inv_serialnumber"] = Convert.ToString(serialObj.SNO[j]);
+                                                                            ent["inv_serialnumber"] = serialObj.SNO[j];
                                                                             try
                                                                             {
                                                                                 // An empty id leaves the tracking row without a
@@ -745,7 +743,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
 
 
-                                                                            Guid serialTrackingId = service.Create(ent);
+                                                                            service.Create(ent);
                                                                         }
                                                                     }
 
@@ -823,7 +821,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                         creDebt["inv_customername"] = ((EntityReference)tempOrder.Attributes["customerid"]).Name.ToString();
                                     }
                                     creDebt["inv_relatedmodulename"] = "Order";
-                                    creDebt["inv_relatedmoduledisplayid"] = tempOrder.Attributes["ordernumber"].ToString(); ;
+                                    creDebt["inv_relatedmoduledisplayid"] = tempOrder.Attributes["ordernumber"].ToString();
                                     service.Create(creDebt);
                                 }
                             }
@@ -1004,7 +1002,7 @@ namespace Microsoft.Crm.Sdk.Samples
                             {
                                 foreach (Entity product_Entity in orderLines.Entities)
                                 {
-                                    Guid productId = new Guid(((EntityReference)product_Entity.Attributes["productid"]).Id.ToString());
+                                    Guid productId = ((EntityReference)product_Entity.Attributes["productid"]).Id;
                                     // A product without sm_managestock is passed over, as on
                                     // fulfilment.
                                     Entity product = service.Retrieve("product", productId, new ColumnSet("sm_managestock", "new_stock", "sm_totalinward", "inv_hasserialnumber"));
@@ -1173,15 +1171,13 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                 if (supplierTrackingRecord.Entities.Count > 0)
                                                                 {
                                                                     Guid supplierTrackingId = new Guid(supplierTrackingRecord.Entities[0].Attributes["inv_suppliertrackingid"].ToString());
-                                                                    Decimal oldQty;
-                                                                    oldQty = new Decimal();
-                                                                    oldQty = Convert.ToDecimal(supplierTrackingRecord.Entities[0].Attributes["inv_quantity"].ToString());
+                                                                    Decimal oldQty = Convert.ToDecimal(supplierTrackingRecord.Entities[0].Attributes["inv_quantity"].ToString());
                                                                     // Cancellation gives the selected quantity back to
                                                                     // supplier stock, which fulfilment took it from.
                                                                     Decimal quantity = oldQty + Convert.ToDecimal(jsonobj[j].SelectedQty.ToString());
 
                                                                     Entity supptrackingrecord = service.Retrieve("inv_suppliertracking", supplierTrackingId, new ColumnSet("inv_quantity"));
-                                                                    supptrackingrecord["inv_quantity"] = Convert.ToDecimal(quantity.ToString());
+                                                                    supptrackingrecord["inv_quantity"] = quantity;
 
                                                                     service.Update(supptrackingrecord);
                                                                 }
@@ -1295,7 +1291,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                             serialObj.WarehouseId.Add("");
                                                                         }
 
-                                                                        Guid serialnumId = new Guid(((EntityReference)_linkedserialNoRecord.Attributes["inv_serialnumberid"]).Id.ToString());
+                                                                        Guid serialnumId = ((EntityReference)_linkedserialNoRecord.Attributes["inv_serialnumberid"]).Id;
                                                                         // These four columns are fetched so that the update
                                                                         // can set them together.
                                                                         Entity serialNumbers = service.Retrieve("inv_serialnumbers", serialnumId, new ColumnSet("inv_isorderfulfilled", "inv_instock", "inv_isordercanceled", "inv_islinked"));
@@ -1316,7 +1312,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                     DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(AllSerialNumbers));
                                                                     serializer.WriteObject(ms, serialObj);
                                                                     json = System.Text.Encoding.UTF8.GetString(ms.ToArray());
-                                                                    serialNumbersJson = json.ToString().Replace("{\"SNO\":", "");
+                                                                    serialNumbersJson = json.Replace("{\"SNO\":", "");
                                                                     serialNumbersJson = serialNumbersJson.Remove(serialNumbersJson.Length - 1);
 
 
@@ -1335,7 +1331,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                         Entity ent = new Entity("inv_serialnumbertracking");
                                                                         ent["inv_stocktrackingid"] = new EntityReference("sm_stocktracking", stockTrackingId);
                                                                         ent["inv_serialnumberid"] = new EntityReference("inv_serialnumbers", new Guid(serialObj.SNOId[j]));
-                                                                        ent["inv_serialnumber"] = Convert.ToString(serialObj.SNO[j]);
+                                                                        ent["inv_serialnumber"] = serialObj.SNO[j];
                                                                         try
                                                                         {
                                                                             if (serialObj.WarehouseId[j] != null && serialObj.WarehouseId[j] != "")
@@ -1355,7 +1351,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
 
 
-                                                                        Guid serialTrackingId = service.Create(ent);
+                                                                        service.Create(ent);
                                                                     }
                                                                 }
 
@@ -1419,7 +1415,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                         creDebt["inv_customername"] = ((EntityReference)tempOrder.Attributes["customerid"]).Name.ToString();
                                     }
                                     creDebt["inv_relatedmodulename"] = "Order";
-                                    creDebt["inv_relatedmoduledisplayid"] = tempOrder.Attributes["ordernumber"].ToString(); ;
+                                    creDebt["inv_relatedmoduledisplayid"] = tempOrder.Attributes["ordernumber"].ToString();
                                     service.Create(creDebt);
                                 }
 

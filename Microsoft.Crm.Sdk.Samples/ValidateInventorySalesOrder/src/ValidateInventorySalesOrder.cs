@@ -33,7 +33,6 @@ namespace Microsoft.Crm.Sdk.Samples
                     if (e.Attributes.Contains("salesorderid"))
                     {
                         Guid orderId = new Guid(e.Attributes["salesorderid"].ToString());
-                        string orderingGuid = e.Attributes["salesorderid"].ToString();
                         // statuscode must be present in the Target. If it is missing, this cast
                         // throws and the failure is reported through the generic handler below.
                         int statusCode = ((OptionSetValue)e.Attributes["statuscode"]).Value;
@@ -147,7 +146,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 // Type 2 rows are collected separately, so that bundled rows can
                                 // look up their parent's quantity through parentbundleid and
                                 // salesorderdetailid.
-                                bundleArray = (List<Entity>)(from t in orderProductCollection
+                                bundleArray = (from t in orderProductCollection
                                                              where (((OptionSetValue)t.Attributes["producttypecode"]).Value == 2)
                                                              select t).ToList<Entity>();
 
@@ -165,27 +164,27 @@ namespace Microsoft.Crm.Sdk.Samples
                                         }
                                         else
                                         {
-                                            if (orderProduct.Attributes.Contains("parentbundleid") && orderProduct.Attributes["parentbundleid"] != null && Convert.ToString(orderProduct.Attributes["parentbundleid"]) != "" && ((OptionSetValue)((Entity)orderProduct).Attributes["producttypecode"]).Value == 3)
+                                            if (orderProduct.Attributes.Contains("parentbundleid") && orderProduct.Attributes["parentbundleid"] != null && Convert.ToString(orderProduct.Attributes["parentbundleid"]) != "" && ((OptionSetValue)orderProduct.Attributes["producttypecode"]).Value == 3)
                                             {
                                                 // A type 3 row whose product also appears as a type
                                                 // 1 row is skipped here. That product is merged
                                                 // later, when the loop reaches its type 1 row, in
                                                 // the branch below.
                                                 int productCount = (from t in orderProductCollection
-                                                                    where ((EntityReference)t.Attributes["productid"]).Id.ToString() == ((EntityReference)((Entity)orderProduct).Attributes["productid"]).Id.ToString() && (((OptionSetValue)t.Attributes["producttypecode"]).Value == 1)
+                                                                    where ((EntityReference)t.Attributes["productid"]).Id.ToString() == ((EntityReference)orderProduct.Attributes["productid"]).Id.ToString() && (((OptionSetValue)t.Attributes["producttypecode"]).Value == 1)
                                                                     select t).Count();
 
 
                                                 if (productCount == 0)
                                                 {
                                                     int mergedCount = (from t in orderProductArray
-                                                                  where ((EntityReference)t.Attributes["productid"]).Id.ToString() == ((EntityReference)((Entity)orderProduct).Attributes["productid"]).Id.ToString()
+                                                                  where ((EntityReference)t.Attributes["productid"]).Id.ToString() == ((EntityReference)orderProduct.Attributes["productid"]).Id.ToString()
                                                                   select t).Count<Entity>();
                                                     if (mergedCount == 0)
                                                     {
                                                         List<Entity> sameProductList = new List<Entity>();
                                                         sameProductList = (from t in orderProductCollection
-                                                                           where (((EntityReference)t.Attributes["productid"]).Id.ToString() == ((EntityReference)((Entity)orderProduct).Attributes["productid"]).Id.ToString())
+                                                                           where (((EntityReference)t.Attributes["productid"]).Id.ToString() == ((EntityReference)orderProduct.Attributes["productid"]).Id.ToString())
                                                                                 && (((OptionSetValue)t.Attributes["producttypecode"]).Value == 3)
                                                                            select t).ToList<Entity>();
                                                         if (sameProductList != null && sameProductList.Count > 0)
@@ -245,7 +244,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                 // the same product find it already in
                                                 // orderProductArray and are skipped.
                                                 int mergedCount = (from t in orderProductArray
-                                                              where ((EntityReference)t.Attributes["productid"]).Id.ToString() == ((EntityReference)((Entity)orderProduct).Attributes["productid"]).Id.ToString()
+                                                              where ((EntityReference)t.Attributes["productid"]).Id.ToString() == ((EntityReference)orderProduct.Attributes["productid"]).Id.ToString()
                                                               select t).Count<Entity>();
                                                 if (mergedCount == 0)
                                                 {
@@ -254,7 +253,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                     // type 3 bundle rows. This is how standalone and
                                                     // bundled quantities end up in one total.
                                                     sameProductList = (from t in orderProductCollection
-                                                                       where ((EntityReference)t.Attributes["productid"]).Id.ToString() == ((EntityReference)((Entity)orderProduct).Attributes["productid"]).Id.ToString()
+                                                                       where ((EntityReference)t.Attributes["productid"]).Id.ToString() == ((EntityReference)orderProduct.Attributes["productid"]).Id.ToString()
                                                                        select t).ToList<Entity>();
                                                     if (sameProductList != null && sameProductList.Count > 0)
                                                     {
@@ -386,7 +385,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                             }
 
                                             var currentProductReference = ((EntityReference)orderProduct.Attributes["productid"]).Id.ToString();
-                                            Guid currentProductId = new Guid(((EntityReference)orderProduct.Attributes["productid"]).Id.ToString());
+                                            Guid currentProductId = ((EntityReference)orderProduct.Attributes["productid"]).Id;
 
                                             Entity productInfo = service.Retrieve("product", currentProductId,
                                                                                 new ColumnSet("productid", "name", "sm_managestock", "new_stock", "sm_totaloutward", "inv_hasserialnumber"));
